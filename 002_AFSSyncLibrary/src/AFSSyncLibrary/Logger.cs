@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using RenlazaClassLibrary.Utils;
+using System.Reflection;
+using System.Diagnostics;
+using System.IO;
+
+namespace AFSSyncLibrary
+{
+    public  class  Logger
+    {
+        static EventLogger LoggerFile;
+
+        static Logger()
+        {
+            string strPathFile;
+            IniReader GlobalReadConf = new IniReader("aamSettings.ini");
+
+            strPathFile = Assembly.GetExecutingAssembly().CodeBase;
+            strPathFile = strPathFile.Remove(0, 8);
+            strPathFile = strPathFile.Replace("/", "\\");
+            strPathFile = strPathFile.Substring(0, strPathFile.LastIndexOf("\\"));
+
+            strPathFile += "\\logs\\";
+            strPathFile = GlobalReadConf.ReadValue("PATH", "LOGS", strPathFile);
+
+            EventViewer.writeInformation("AFSSYNCSERVICE", String.Format("Log path: {0}", strPathFile));
+            if (!Directory.Exists(strPathFile))
+            {
+                Directory.CreateDirectory(strPathFile);
+            }
+
+            LoggerFile = new EventLogger(strPathFile + "\\", "AFSSyncService_" + DateTime.Now.ToString("yyyyMMdd"));            
+        }
+
+        public static void WriteLine(TraceLevel Level,string strText, params object[] Aditional)
+        {
+            LoggerFile.logEvent("AFS", String.Format(Level.ToString() + " | " + strText, Aditional));
+        }
+
+        public static void WriteException(Exception ex)
+        {
+            string strMessage = ex.Message;
+            if (ex is NullReferenceException)
+            {
+                strMessage += "\n" + ex.StackTrace;
+            }
+
+            WriteLine(System.Diagnostics.TraceLevel.Error, strMessage);            
+        }
+
+        public static void WriteInfo(string strText, params object[] Aditional)
+        {
+            WriteLine(System.Diagnostics.TraceLevel.Info, strText, Aditional);             
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace AFS
+{
+	public class Splash : System.Web.UI.UserControl
+	{
+		
+		protected void Page_Load(object sender, System.EventArgs e)
+		{
+			
+		}
+
+	}
+}
