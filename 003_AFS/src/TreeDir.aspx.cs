@@ -48,8 +48,7 @@ namespace AFS
     {
 	  //Get the directory of the executing assembly and remove file:\\
 	  // e.g  C:\Program Files\..\AFS 
-	  String strDllPath=System.IO.Path.GetDirectoryName( System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase );
-	  strDllPath=strDllPath.Remove(0,6);
+	  String strDllPath=System.IO.Path.GetDirectoryName( new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath );
 	  return strDllPath;
 	}
   /*
@@ -62,7 +61,7 @@ namespace AFS
 	  String strApp=getAppDir();
       //This approach creates a new String using Substring(int index, int count) 
 	  //The index in Substring Starts at 0 because of the Lastindex OF
-	  int lindex=strApp.LastIndexOf("\\");
+	  int lindex=strApp.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 	  strApp=strApp.Substring(0,lindex);
 	  return strApp;
 	}
@@ -130,7 +129,7 @@ private bool IsAllowDir(string Subdir)
   {
     foreach(string Item in ignoreConfiguredDirs)
     {
-      if((strApp + Item).Equals(Directory))
+      if(System.IO.Path.Combine(strApp, Item.Replace('\\', System.IO.Path.DirectorySeparatorChar).TrimStart(System.IO.Path.DirectorySeparatorChar)).Equals(Directory))
 			{
 			  respuesta = true;
         break;
@@ -146,7 +145,7 @@ private bool IsAllowDir(string Subdir)
      */
     private string GetRelativeFilePath(string stFile)
     {
-      string szrelativeRoot =  getAfsRootDir() + "\\";
+      string szrelativeRoot =  getAfsRootDir() + System.IO.Path.DirectorySeparatorChar;
       string relativePath =  stFile.Replace(szrelativeRoot, "");
       return  relativePath.Replace("\\","/");
     }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="AFS.Global" Language="C#" %>
