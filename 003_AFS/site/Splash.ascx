@@ -1,1 +1,2 @@
 <%@ Control Language="C#" AutoEventWireup="true" Inherits="AFS.Splash" %>
+<div id="AFSSplash">AFS</div>

@@ -1,6 +1,8 @@
 <%@ Page Language="C#" AutoEventWireup="false" Inherits="AFS.ConnectionTestPage" %>
+<%@ Register TagPrefix="afs" TagName="Splash" Src="Splash.ascx" %>
 <html>
 <body>
+  <afs:Splash id="Splash1" runat="server" />
   <form id="TestForm" method="post" runat="server">
     <asp:Button id="Button1" runat="server" Text="Connected" />
     <asp:Button id="Button2" runat="server" Text="Server" />
