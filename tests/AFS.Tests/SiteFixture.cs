@@ -87,7 +87,7 @@ namespace AFS.Tests
             return File.Exists(file) ? File.ReadAllText(file) : "";
         }
 
-        public void Sql(string sql, params object[] values)
+        public object Sql(string sql, params object[] values)
         {
             using (var connection = new DbConfReader(InSite("bin")).GetConnection())
             using (var command = connection.CreateCommand())
@@ -100,7 +100,7 @@ namespace AFS.Tests
                     parameter.Value = values[i];
                     command.Parameters.Add(parameter);
                 }
-                command.ExecuteNonQuery();
+                return command.ExecuteScalar();
             }
         }
 

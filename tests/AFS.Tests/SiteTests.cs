@@ -104,13 +104,7 @@ namespace AFS.Tests
             int itemId = new Random().Next(1000, 1000000);
             if (onDisk)
                 Write("ServiceDesk/Incidents/" + itemId + "/" + guid, content);
-            site.Sql("INSERT INTO afs_file (guid, name, item_id, item_type) VALUES (@p0, 'report.txt', @p1, 1)", guid, itemId);
-            using (var connection = new RenlazaClassLibrary.Utils.DbConfReader(site.InSite("bin")).GetConnection())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "SELECT id FROM afs_file WHERE guid = '" + guid + "'";
-                fileId = Convert.ToInt32(command.ExecuteScalar());
-            }
+            fileId = Convert.ToInt32(site.Sql("INSERT INTO afs_file (guid, name, item_id, item_type) VALUES (@p0, 'report.txt', @p1, 1) RETURNING id", guid, itemId));
             return guid;
         }
 
@@ -123,7 +117,7 @@ namespace AFS.Tests
             Assert.Equal("attachment; filename=\"report.txt\"", string.Join("", response.Content.Headers.GetValues("content-disposition")));
             Assert.Equal("attached", response.Content.ReadAsStringAsync().Result);
 
-            site.Sql("INSERT INTO afs_token (token, expiration) VALUES ('tok-" + guid + "', now() + interval '1 day')");
+            site.Sql("INSERT INTO afs_token (token, expiration) VALUES (@p0, now() + interval '1 day')", "tok-" + guid);
             Assert.Equal(HttpStatusCode.OK, Download("guid=" + guid + "&token=tok-" + guid).StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, Download("guid=" + guid + "&token=unknown").StatusCode);
 
@@ -142,12 +136,7 @@ namespace AFS.Tests
             string publicFile = Attachment("public");
             Assert.Equal(HttpStatusCode.OK, Download("guid=" + publicFile + "&type=902").StatusCode);
             Assert.Equal(HttpStatusCode.OK, Download("guid=" + publicFile + "&type=902").StatusCode);
-            using (var connection = new RenlazaClassLibrary.Utils.DbConfReader(site.InSite("bin")).GetConnection())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "SELECT views FROM afs_file WHERE guid = '" + publicFile + "'";
-                Assert.Equal(2, Convert.ToInt32(command.ExecuteScalar()));
-            }
+            Assert.Equal(2, Convert.ToInt32(site.Sql("SELECT views FROM afs_file WHERE guid = @p0", publicFile)));
         }
 
         [Fact]
