@@ -54,7 +54,7 @@ namespace AFS
     private static bool isAllowed(String Directory)
     {
       String temp = Directory;
-      int pos = Directory.LastIndexOf("\\");
+      int pos = Directory.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
       if ( pos != -1 ) temp = Directory.Substring(pos+1);
 
       foreach ( String d in DenyDirectories )

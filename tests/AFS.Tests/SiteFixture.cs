@@ -28,7 +28,8 @@ namespace AFS.Tests
                 Directory.Delete(SiteDir, true);
             Copy(Path.Combine(Root, "003_AFS", "site"), SiteDir);
             // Files_Delivery folders left by earlier uploads: Global removes those older than a day at start.
-            Directory.SetLastWriteTime(Directory.CreateDirectory(Path.Combine(SiteDir, "Files_Delivery", "OldUpload")).FullName, DateTime.Now.AddDays(-2));
+            foreach (string old in new[] { "OldUpload", "Images" })
+                Directory.SetLastWriteTime(Directory.CreateDirectory(Path.Combine(SiteDir, "Files_Delivery", old)).FullName, DateTime.Now.AddDays(-2));
             Directory.CreateDirectory(Path.Combine(SiteDir, "Files_Delivery", "NewUpload"));
             Script("start " + SiteDir + " " + Port);
         }

@@ -153,6 +153,7 @@ namespace AFS.Tests
         {
             Assert.False(Directory.Exists(site.InSite("Files_Delivery", "OldUpload")));
             Assert.True(Directory.Exists(site.InSite("Files_Delivery", "NewUpload")));
+            Assert.True(Directory.Exists(site.InSite("Files_Delivery", "Images")));
 
             HttpResponseMessage response = site.Send(HttpMethod.Get, "missing.aspx");
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
