@@ -76,19 +76,19 @@ namespace AFS.Files_Delivery
         targ = targ.Substring(0, targ.LastIndexOf("."));
 
         or.Logger.logEvent("COMMAND : JOIN - " + Request.UserHostAddress, Action);
-        String fileTPL = Server.MapPath("") + "\\" + targ + "\\" + tpl;
+        String fileTPL = Server.MapPath(".") + "\\" + targ + "\\" + tpl;
         or.Logger.logEvent("TPL FILE : " + fileTPL, Action);
-        String file = Server.MapPath("") + "\\" + targ + "\\" + tpl.Substring(0, tpl.LastIndexOf("."));
+        String file = Server.MapPath(".") + "\\" + targ + "\\" + tpl.Substring(0, tpl.LastIndexOf("."));
         or.Logger.logEvent("JOIN : " + file, Action);
 
-        String process = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+        String process = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
         process = process.Substring(0, process.Length - 4) + "\\RenlazaSplitterNET.exe";
         or.Logger.logEvent("PROCESS : " + process + " ARGUMENTS : \"" + fileTPL + "\" \"" + file + "\"", Action);
 
-        or.Logger.logEvent(process.Substring(6) + " " + fileTPL + "," + file, Action);
+        or.Logger.logEvent(process + " " + fileTPL + "," + file, Action);
         GC.Collect();
 
-        Process.Start(process.Substring(6), (fileTPL + "," + file + "," + totalURL).Replace("\"", ""));
+        Process.Start(process, "\"" + (fileTPL + "," + file + "," + totalURL).Replace("\"", "") + "\"");
 
         or.Logger.logEvent("SPLIT FILE : " + file, Action);
 
@@ -148,12 +148,12 @@ namespace AFS.Files_Delivery
       if (Request.Params.Get("EXT") != null )
       {
         // Only list files of EXT type
-        Response.Output.Write(or.listExtFiles(Server.MapPath(""), Request.Params.Get("EXT")));
+        Response.Output.Write(or.listExtFiles(Server.MapPath("."), Request.Params.Get("EXT")));
       }
       else
       {
         // Listing only local disk files
-        Response.Output.Write(or.listFilesMySoftware(Server.MapPath("")));
+        Response.Output.Write(or.listFilesMySoftware(Server.MapPath(".")));
       }
 
       or.Logger.logEvent("FILES LISTED", Action);
@@ -257,7 +257,7 @@ namespace AFS.Files_Delivery
       {
           dir = Request["DIR"];
           FileNameAFS = Request["DIR"];
-          baseFolder = Server.MapPath("");
+          baseFolder = Server.MapPath(".");
           deletePath = Server.MapPath(dir);
       }
 
@@ -396,7 +396,7 @@ namespace AFS.Files_Delivery
                   String target = strFi_Nomb.Substring(0, strFi_Nomb.LastIndexOf(".") - 1);
                   target = target.Substring(0, target.LastIndexOf("."));
 
-                  target = Server.MapPath("") + "\\" + target;
+                  target = Server.MapPath(".") + "\\" + target;
 
                   // Si el directorio no existe, lo crea
                   if (!Directory.Exists(target))
@@ -412,10 +412,11 @@ namespace AFS.Files_Delivery
 
               WriteToFile(strFi_Nomb, ref Buffer);
 
-              if ( strFi_Nomb.Substring(strFi_Nomb.LastIndexOf(".")).ToUpper().Equals(".AFSTEST") )
-                File.Delete(Server.MapPath(strFi_Nomb));
-              
               string hashCode = classes.AFS_Controller.GetController().GetMD5FileString(strFi_Nomb);
+
+              if ( strFi_Nomb.Substring(strFi_Nomb.LastIndexOf(".")).ToUpper().Equals(".AFSTEST") )
+                File.Delete(strFi_Nomb);
+              
 
               if (Request.Params.Get("HASH").Equals(hashCode.ToUpper()) || strFi_Nomb.Substring(strFi_Nomb.LastIndexOf(".")).ToUpper().Equals(".EXE"))
               {
@@ -482,7 +483,7 @@ namespace AFS.Files_Delivery
                           String target = fileName.Substring(0, fileName.LastIndexOf(".") - 1);
                           target = target.Substring(0, target.LastIndexOf("."));
 
-                          target = Server.MapPath("") + "\\" + target;
+                          target = Server.MapPath(".") + "\\" + target;
 
                           // Si el directorio no existe, lo crea
                           if (!Directory.Exists(target))
@@ -498,10 +499,10 @@ namespace AFS.Files_Delivery
 
                       WriteToFile(ServerPath, ref Buffer);
 
-                      if (ServerPath.Substring(ServerPath.LastIndexOf(".")).ToUpper().Equals(".AFSTEST"))
-                          File.Delete(Server.MapPath(ServerPath));
-
                       string hashCode = classes.AFS_Controller.GetController().GetMD5FileString(ServerPath);
+
+                      if (ServerPath.Substring(ServerPath.LastIndexOf(".")).ToUpper().Equals(".AFSTEST"))
+                          File.Delete(ServerPath);
 
                       if (Request.Params.Get("HASH").Equals(hashCode.ToUpper()) || ServerPath.Substring(ServerPath.LastIndexOf(".")).ToUpper().Equals(".EXE"))
                       {

@@ -87,9 +87,9 @@ namespace AFS.Metrix
     private void listFiles()
     {
       if ( Request.Params.Get("EXT") != null )
-        Response.Output.Write ( or.listExtFiles ( Server.MapPath("") , Request.Params.Get("EXT") ) );
+        Response.Output.Write ( or.listExtFiles ( Server.MapPath(".") , Request.Params.Get("EXT") ) );
       else
-        Response.Output.Write ( or.listFiles ( Server.MapPath("") , "*" ) );
+        Response.Output.Write ( or.listFiles ( Server.MapPath(".") , "*" ) );
       or.Logger.logEvent("FILES LISTED",Action);
 
     } // End of listFiles

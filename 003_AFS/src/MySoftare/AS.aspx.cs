@@ -63,18 +63,18 @@ namespace AFS.MySoftare
                 string TPLPath = TPLFileName.Substring(0, TPLFileName.LastIndexOf(".")-1);
                 TPLPath = TPLPath.Substring(0, TPLPath.LastIndexOf("."));
                 or.Logger.logEvent("COMMAND : JOIN - " + Request.UserHostAddress, Action);
-                string tpl = Server.MapPath("") + "\\" + TPLPath + "\\" + TPLFileName;
+                string tpl = Server.MapPath(".") + "\\" + TPLPath + "\\" + TPLFileName;
                 or.Logger.logEvent("TPL FILE : " + tpl, Action);
-                string joinfile = Server.MapPath("") + "\\" + TPLPath + "\\" + TPLFileName.Substring(0, TPLFileName.LastIndexOf("."));
+                string joinfile = Server.MapPath(".") + "\\" + TPLPath + "\\" + TPLFileName.Substring(0, TPLFileName.LastIndexOf("."));
                 or.Logger.logEvent("JOIN : " + joinfile, Action);
 
-                string exec = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-                exec = exec.Substring(0, exec.Length - 4) + "\\ArandaSplitterNET.exe";
+                string exec = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+                exec = exec.Substring(0, exec.Length - 4) + "\\RenlazaSplitterNET.exe";
 
                 or.Logger.logEvent("PROCESS : " + exec + " ARGUMENTS : \"" + tpl + "\" \"" + joinfile + "\"", Action);
-                or.Logger.logEvent(exec.Substring(6) + " " + tpl + "," + joinfile, Action);
+                or.Logger.logEvent(exec + " " + tpl + "," + joinfile, Action);
 
-                Process.Start(exec.Substring(6), tpl + "," + joinfile + "," + urlPath);
+                Process.Start(exec, "\"" + tpl + "," + joinfile + "," + urlPath + "\"");
 
                 or.Logger.logEvent("SPLIT FILE : " + joinfile, Action);
 
@@ -115,9 +115,9 @@ namespace AFS.MySoftare
         private void listFiles()
         {
             if (Request.Params.Get("EXT") != null) // Si se envia una extension especifica, se listan los archivos con esa extension.
-                Response.Output.Write(or.listExtFiles(Server.MapPath(""), Request.Params.Get("EXT")));
+                Response.Output.Write(or.listExtFiles(Server.MapPath("."), Request.Params.Get("EXT")));
             else // De lo contrario se hace un listado de los exe, tpl
-                Response.Output.Write(or.listFilesMySoftware(Server.MapPath("")));
+                Response.Output.Write(or.listFilesMySoftware(Server.MapPath(".")));
             or.Logger.logEvent("FILES LISTED", Action);
         }
 
@@ -186,14 +186,14 @@ namespace AFS.MySoftare
 
         private void processFile()
         {
-            if (FileName.PostedFile != null)
+            if (Request.Files[FileName.Name] != null)
             {
                 try
                 {
-                    or.Logger.logEvent(FileName.PostedFile.FileName, Action);
+                    or.Logger.logEvent(Request.Files[FileName.Name].FileName, Action);
                     // Create a File object out of the posted file and get its size (in bytes). 
 
-                    HttpPostedFile myFile = FileName.PostedFile;
+                    HttpPostedFile myFile = Request.Files[FileName.Name];
 
                     int nFileLen = myFile.ContentLength;
 
@@ -224,7 +224,7 @@ namespace AFS.MySoftare
                                     int end = TPLfolder.LastIndexOf(".");
                                     if (end != -1)
                                         TPLfolder = TPLfolder.Substring(0, end);
-                                    TPLfolder = Server.MapPath("") + "\\" + TPLfolder;
+                                    TPLfolder = Server.MapPath(".") + "\\" + TPLfolder;
                                     if (!Directory.Exists(TPLfolder))
                                     {
                                         Directory.CreateDirectory(TPLfolder);
@@ -251,12 +251,12 @@ namespace AFS.MySoftare
                             WriteToFile(strFileName, ref myData);
 
                             //Comprobacion con el HASH
+                            string localFileHash = AFS_Controller.GetController().GetMD5FileString(strFileName);
                             if (strFileName.Substring(strFileName.LastIndexOf(".")).ToUpper().Equals(".AFSTEST"))
                             {
-                                File.Delete(Server.MapPath(strFileName));
+                                File.Delete(strFileName);
                             }
 
-                            string localFileHash = AFS_Controller.GetController().GetMD5FileString(strFileName);
                             string remoteFileHash = Request.Params.Get("HASH");
                             if (remoteFileHash.Equals(localFileHash.ToUpper()) || strFileName.Substring(strFileName.LastIndexOf(".")).ToUpper().Equals(".EXE"))
                             {
@@ -317,7 +317,7 @@ namespace AFS.MySoftare
             string fullFolderPath = Server.MapPath(folder);
             try
             {
-                string root = Path.GetFullPath(Server.MapPath("")).TrimEnd('\\') + "\\";
+                string root = Path.GetFullPath(Server.MapPath(".")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!Path.GetFullPath(fullFolderPath).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 {
                     or.Logger.logEvent(string.Format("DELETE FOLDER {0}. INVALID PATH", fullFolderPath), Action);

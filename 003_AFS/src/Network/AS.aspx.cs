@@ -35,7 +35,7 @@ namespace AFS.Network
                         {
                             or.Logger.logEvent("SECURITY PASSED - " + Request.UserHostAddress, Action);
 							string owner = getDir("FOLDER", "CONS");
-                            deleteFile(owner, Server.MapPath(""));
+                            deleteFile(owner, Server.MapPath("."));
                         }
                     }
                     else
@@ -188,9 +188,9 @@ namespace AFS.Network
         {
             try
             {
-                DirectoryInfo dSource = new DirectoryInfo(Server.MapPath("") + "\\" + source);
-                string dTarget = Server.MapPath("") + "\\" + target;
-                if (!IsUnderBase(Server.MapPath(""), dSource.FullName) || !IsUnderBase(Server.MapPath(""), dTarget))
+                DirectoryInfo dSource = new DirectoryInfo(Server.MapPath(".") + "\\" + source);
+                string dTarget = Server.MapPath(".") + "\\" + target;
+                if (!IsUnderBase(Server.MapPath("."), dSource.FullName) || !IsUnderBase(Server.MapPath("."), dTarget))
                 {
                     or.Logger.logEvent("INVALID TRANSFER PATH : " + source + " -> " + target + " - " + Request.UserHostAddress, Action);
                     return;
@@ -243,7 +243,7 @@ namespace AFS.Network
                         myFile.InputStream.Read(myData, 0, nFileLen);
 
                         string strFileName = Path.GetFileName(myFile.FileName);
-                        WriteToFile(Server.MapPath(""), folder, strFileName, ref myData);
+                        WriteToFile(Server.MapPath("."), folder, strFileName, ref myData);
 
                         if (FileName.PostedFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
                         {
@@ -280,7 +280,7 @@ namespace AFS.Network
                             myFile.InputStream.Read(myData, 0, nFileLen);
 
                             string strFileName = Path.GetFileName(myFile.FileName);
-                            WriteToFile(Server.MapPath(""), folder, strFileName, ref myData);
+                            WriteToFile(Server.MapPath("."), folder, strFileName, ref myData);
 
                             if (Request.Files[0].FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
                             {
@@ -343,7 +343,7 @@ namespace AFS.Network
 
         private void listFiles()
 		{
-            Response.Output.Write(or.listFiles(Server.MapPath("") + "\\" + Request.Params.Get("FOLDER"), Request.Params.Get("EXT")));
+            Response.Output.Write(or.listFiles(Server.MapPath(".") + "\\" + Request.Params.Get("FOLDER"), Request.Params.Get("EXT")));
 			or.Logger.logEvent("FILES LISTED", Action);
         }
 
@@ -372,10 +372,10 @@ namespace AFS.Network
 
         private static bool IsUnderBase(string basePath, string fullPath)
         {
-            string root = System.IO.Path.GetFullPath(basePath).TrimEnd('\\') + "\\";
+            string root = System.IO.Path.GetFullPath(basePath).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             string target = System.IO.Path.GetFullPath(fullPath);
             return target.StartsWith(root, StringComparison.OrdinalIgnoreCase)
-                || (target.TrimEnd('\\') + "\\").Equals(root, StringComparison.OrdinalIgnoreCase);
+                || (target.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar).Equals(root, StringComparison.OrdinalIgnoreCase);
         }
 
 		protected override void OnInit(EventArgs e)

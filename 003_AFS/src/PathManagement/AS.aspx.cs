@@ -73,18 +73,18 @@ namespace AFS.PathManagement
                 string TPLFileName = Request.Params.Get("TPL");
 				string DirName = Request.Params.Get("ID");
                 or.Logger.logEvent("COMMAND : JOIN - " + Request.UserHostAddress, Action);
-				string tpl = Server.MapPath("") + "\\" + DirName + "\\" + TPLFileName;
+				string tpl = Server.MapPath(".") + "\\" + DirName + "\\" + TPLFileName;
                 or.Logger.logEvent("TPL FILE : " + tpl, Action);
-				string joinfile = Server.MapPath("") + "\\" + DirName + "\\" + TPLFileName.Substring(0, TPLFileName.LastIndexOf("."));
+				string joinfile = Server.MapPath(".") + "\\" + DirName + "\\" + TPLFileName.Substring(0, TPLFileName.LastIndexOf("."));
                 or.Logger.logEvent("JOIN : " + joinfile, Action);
 
-                string exec = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-                exec = exec.Substring(0, exec.Length - 4) + "\\ArandaSplitterNET.exe";
+                string exec = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+                exec = exec.Substring(0, exec.Length - 4) + "\\RenlazaSplitterNET.exe";
 
                 or.Logger.logEvent("PROCESS : " + exec + " ARGUMENTS : \"" + tpl + "\" \"" + joinfile + "\"", Action);
-                or.Logger.logEvent(exec.Substring(6) + " " + tpl + "," + joinfile, Action);
+                or.Logger.logEvent(exec + " " + tpl + "," + joinfile, Action);
 
-                Process.Start(exec.Substring(6), tpl + "," + joinfile);
+                Process.Start(exec, "\"" + tpl + "," + joinfile + "\"");
 
                 or.Logger.logEvent("SPLIT FILE : " + joinfile, Action);
 
@@ -104,7 +104,7 @@ namespace AFS.PathManagement
 		private void listFiles()
 		{
 			string DirName = Request.Params.Get("ID");
-			Response.Output.Write(or.listFiles(Server.MapPath("") + "\\" + DirName, "*"));
+			Response.Output.Write(or.listFiles(Server.MapPath(".") + "\\" + DirName, "*"));
 		}
 
         private bool verifyUpload()
@@ -142,14 +142,14 @@ namespace AFS.PathManagement
 
         private void processFile()
         {
-            if (FileName.PostedFile != null)
+            if (Request.Files[FileName.Name] != null)
             {
                 try
                 {
-                    or.Logger.logEvent(FileName.PostedFile.FileName, Action);
+                    or.Logger.logEvent(Request.Files[FileName.Name].FileName, Action);
                     // Create a File object out of the posted file and get its size (in bytes). 
 
-                    HttpPostedFile myFile = FileName.PostedFile;
+                    HttpPostedFile myFile = Request.Files[FileName.Name];
 
                     int nFileLen = myFile.ContentLength;
 
@@ -157,7 +157,7 @@ namespace AFS.PathManagement
                     {
 						string DirName = Request.Params.Get("ID");
 						directory = DirName;
-						DirName = Server.MapPath("") + "\\" + DirName;
+						DirName = Server.MapPath(".") + "\\" + DirName;
 						
 						if (!Directory.Exists(DirName))
 						{
@@ -184,7 +184,7 @@ namespace AFS.PathManagement
 
                         if (strFileName.Substring(strFileName.LastIndexOf(".")).ToUpper().Equals(".AFSTEST"))
                         {
-                            File.Delete(Server.MapPath(strFileName));
+                            File.Delete(strFileName);
                         }
 
                         Response.Output.Write("True\n");

@@ -31,7 +31,7 @@ namespace AFS.ServiceDesk
 					{
 						or.Logger.logEvent("SECURITY PASSED - " + Request.UserHostAddress, Action);
 						string folder = this.getDir("FOLDER", "CONS");
-						deleteFile(folder, Server.MapPath("") );
+						deleteFile(folder, Server.MapPath(".") );
 					}
 					return;
 				}
@@ -129,7 +129,7 @@ namespace AFS.ServiceDesk
 				break;
 		}
 		string consecutivo = Request.Params.Get(CONS).Trim();
-		if(!this.isInsideFolder(Server.MapPath("") + "\\" + folder, consecutivo))
+		if(!this.isInsideFolder(Server.MapPath(".") + "\\" + folder, consecutivo))
 			throw new System.ArgumentException("Invalid folder: " + consecutivo);
 		folder = folder + "\\" + consecutivo + "\\";
 		return folder;
@@ -230,12 +230,12 @@ namespace AFS.ServiceDesk
 	{
 		try
 		{
-			System.IO.DirectoryInfo sourceDir = new System.IO.DirectoryInfo(Server.MapPath("") + "\\" + source);
+			System.IO.DirectoryInfo sourceDir = new System.IO.DirectoryInfo(Server.MapPath(".") + "\\" + source);
 			
 			if (source.Contains("Cases"))
 				Move = false;
 			
-			string targetDir = Server.MapPath("") + "\\" + target;
+			string targetDir = Server.MapPath(".") + "\\" + target;
 
 			if(!System.IO.Directory.Exists(targetDir))
 			{
@@ -291,7 +291,7 @@ namespace AFS.ServiceDesk
 
 				    // Save the stream to disk
 				    string strFileName = System.IO.Path.GetFileName(myFile.FileName);
-						WriteToFile(Server.MapPath(""), folder, strFileName, ref myData);
+						WriteToFile(Server.MapPath("."), folder, strFileName, ref myData);
 						if(this.FileName.PostedFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
 							System.IO.File.Delete(Server.MapPath(strFileName));
 
@@ -323,7 +323,7 @@ namespace AFS.ServiceDesk
 
 					    // Save the stream to disk
 					    string strFileName = System.IO.Path.GetFileName(myFile.FileName);
-							WriteToFile(Server.MapPath(""), folder, strFileName, ref myData);
+							WriteToFile(Server.MapPath("."), folder, strFileName, ref myData);
 							if(myFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
 								System.IO.File.Delete(Server.MapPath(strFileName));
 							Response.Output.Write("True\n");
@@ -415,9 +415,9 @@ namespace AFS.ServiceDesk
 				folder = "Mail";
 				break;
 		}
-		if(!this.isInsideFolder(Server.MapPath("") + "\\" + folder, Request.Params.Get("CASE")))
+		if(!this.isInsideFolder(Server.MapPath(".") + "\\" + folder, Request.Params.Get("CASE")))
 			throw new System.ArgumentException("Invalid folder: " + Request.Params.Get("CASE"));
-		Response.Output.Write(or.listFiles(Server.MapPath("") + "\\" + folder + "\\" + Request.Params.Get("CASE") , "*"));
+		Response.Output.Write(or.listFiles(Server.MapPath(".") + "\\" + folder + "\\" + Request.Params.Get("CASE") , "*"));
 		or.Logger.logEvent("FILES LISTED", Action);
 	}
 	
