@@ -17,9 +17,7 @@ namespace AFSSyncLibrary
             IniReader GlobalReadConf = new IniReader("aamSettings.ini");
 
             strPathFile = Assembly.GetExecutingAssembly().CodeBase;
-            strPathFile = strPathFile.Remove(0, 8);
-            strPathFile = strPathFile.Replace("/", "\\");
-            strPathFile = strPathFile.Substring(0, strPathFile.LastIndexOf("\\"));
+            strPathFile = Path.GetDirectoryName(new Uri(strPathFile).LocalPath);
 
             strPathFile += "\\logs\\";
             strPathFile = GlobalReadConf.ReadValue("PATH", "LOGS", strPathFile);

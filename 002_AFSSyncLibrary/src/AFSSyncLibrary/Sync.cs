@@ -7,7 +7,7 @@ namespace AFSSyncLibrary
     using Renlaza.Common.Communication.Component.Constants;
     using Renlaza.Common.Entities;
     using RenlazaClassLibrary.Encryption;
-    using RenlazaClassLibrary.Encryption.Crypto;
+    using static RenlazaClassLibrary.Encryption.Crypto;
     using RenlazaClassLibrary.Utils;
     using System;
     using System.Collections.Generic;

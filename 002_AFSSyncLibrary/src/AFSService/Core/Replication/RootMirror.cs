@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Timers;
 using System.Xml.Xsl;
-using RenlazaClassLibrary.Networking;
 using System.Threading;
 using RenlazaClassLibrary.Utils;
 using AFSSyncLibrary;
@@ -237,7 +236,7 @@ namespace AFSService.Core.Replication
         private void MoveFile(string LocalFile,string FullName)
         {
             // First we need to check that the folder exists
-            Directory.CreateDirectory(FullName.Substring(0, FullName.LastIndexOf("\\")));
+            Directory.CreateDirectory(Path.GetDirectoryName(FullName));
             
             //Hay que verificar que el archivo no existe y si es de solo lectura
             if (File.Exists(FullName))
