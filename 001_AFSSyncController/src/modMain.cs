@@ -11,8 +11,9 @@ namespace AFSSyncController
         private NotifyIcon mobNotifyIcon;
         private ContextMenu mobContextMenu;
         /// <summary>
-        /// System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread, so every
-        /// icon, tooltip and menu change made from the tick happens off the message-loop thread.
+        /// System.Timers.Timer raises Elapsed on a thread-pool thread unless it has a SynchronizingObject:
+        /// SetUpTimer gives it a control of the UI thread, so every icon, tooltip and menu change made
+        /// from the tick happens on the message-loop thread.
         /// </summary>
         private System.Timers.Timer mobTimer;
         private ServiceController mobServiceController;
@@ -53,6 +54,10 @@ namespace AFSSyncController
                 this.mobTimer = new System.Timers.Timer();
                 this.mobTimer.AutoReset = true;
                 this.mobTimer.Interval = 500;
+                // Mono makes and paints the tray window on the thread that sets its icon: ticks run on the UI thread.
+                Control ui = new Control();
+                ui.CreateControl();
+                this.mobTimer.SynchronizingObject = ui;
                 this.mobTimer.Start();
             }
             catch (Exception ex)

@@ -1,0 +1,221 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Controller.Tests
+{
+    /// <summary>
+    /// The tray program as a user runs it: its own Xvfb display with trayer, a windir whose aamsettings.ini names a
+    /// temporary AFS folder (bin/SyncService.conf, Network/, Logs/; HOME is Logs/), AFSSyncController.exe started from
+    /// its folder (which holds Icos/), the real AFSService.exe behind it. Driven with xdotool, read with import and xclip.
+    /// </summary>
+    public class Desktop : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        static int count;
+        public readonly string Dir, AfsPath, Conf, Lock, Windir;
+        readonly string display;
+        readonly Process xvfb, trayer;
+        public readonly Process App;
+
+        // The tray icon, the menu rows (Stop, Pause, Continue, Start, Edit Settings, About, Exit) and the icons' colour.
+        public const int IconX = 1010, IconY = 12;
+        public static readonly int[] Rows = { 25, 44, 63, 82, 107, 132, 151 };
+        public const string BlankIcon = "FFFFFF";
+
+        public Desktop(string conf)
+        {
+            int n = 300 + Process.GetCurrentProcess().Id % 100 * 10 + Interlocked.Increment(ref count) % 10;
+            display = ":" + n;
+            Dir = Path.Combine(Path.GetTempPath(), "afs-ctl-" + n);
+            if (Directory.Exists(Dir))
+                Directory.Delete(Dir, true);
+            Windir = Directory.CreateDirectory(Path.Combine(Dir, "windir")).FullName;
+            AfsPath = Path.Combine(Dir, "afs");
+            foreach (string sub in new[] { "bin", "Network", "Logs" })
+                Directory.CreateDirectory(Path.Combine(AfsPath, sub));
+            File.WriteAllText(Path.Combine(Windir, "aamsettings.ini"), "[AFS]\nAFSPath=" + AfsPath + "\n");
+            Conf = Path.Combine(AfsPath, "bin", "SyncService.conf");
+            File.WriteAllText(Conf, conf);
+            Lock = Path.Combine(Windir, "AFSService.lock");
+            xvfb = Start("Xvfb", display + " -screen 0 1024x768x24", Dir);
+            Until(() => File.Exists("/tmp/.X11-unix/X" + n));
+            trayer = Start("trayer", "--edge top --align right --widthtype request --height 24", Dir);
+            Thread.Sleep(1000);
+            App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Root, "001_AFSSyncController", "bin"));
+            Until(() => Pixel(IconX, IconY) == BlankIcon);
+            Thread.Sleep(1000); // the first status tick
+        }
+
+        Process Start(string file, string args, string dir, bool output = false)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = output };
+            psi.EnvironmentVariables["DISPLAY"] = display;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["windir"] = Windir;
+            psi.EnvironmentVariables["HOME"] = Path.Combine(AfsPath, "Logs");
+            return Process.Start(psi);
+        }
+
+        public string Run(string file, string args)
+        {
+            Process p = Start(file, args, Dir, true);
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        public static void Until(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Thread.Sleep(200);
+            }
+        }
+
+        public string Pixel(int x, int y)
+        {
+            return Regex.Match(Run("import", "-window root -crop 1x1+" + x + "+" + y + " -depth 8 txt:-"), "#([0-9A-F]{6})").Groups[1].Value;
+        }
+
+        /// <summary>The darkest grey (0 black .. 1 white) in a box: text or a check mark is there when 0.</summary>
+        public double Darkest(int x, int y, int w, int h)
+        {
+            return double.Parse(Run("import", "-window root -crop " + w + "x" + h + "+" + x + "+" + y + " -colorspace Gray -format %[fx:minima] info:"), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public void Xdo(string args)
+        {
+            Run("xdotool", args);
+            Thread.Sleep(300);
+        }
+
+        public void Click(int x, int y, int times = 1)
+        {
+            Xdo("mousemove " + x + " " + y + " click --repeat " + times + " --delay 80 1");
+        }
+
+        public void OpenMenu()
+        {
+            Until(() =>
+            {
+                Xdo("mousemove " + IconX + " " + IconY + " click 3");
+                Thread.Sleep(500);
+                return Pixel(1000, 150) != "000000";
+            });
+        }
+
+        public void Menu(int row)
+        {
+            OpenMenu();
+            Click(940, Rows[row]);
+        }
+
+        /// <summary>Which of Stop, Pause, Continue, Start the menu shows enabled (black text).</summary>
+        public bool[] MenuStates()
+        {
+            OpenMenu();
+            bool[] states = new bool[4];
+            for (int i = 0; i < 4; i++)
+                states[i] = Darkest(918, Rows[i] - 6, 70, 12) < 0.2;
+            Xdo("key Escape");
+            return states;
+        }
+
+        public bool Window(string title)
+        {
+            return Run("xdotool", "search --name \"^" + title + "$\"").Trim() != "";
+        }
+
+        public string Clipboard()
+        {
+            return Run("xclip", "-o -selection clipboard");
+        }
+
+        public string Text(int x, int y)
+        {
+            Click(x, y);
+            Xdo("key ctrl+a");
+            Xdo("key ctrl+c");
+            return Clipboard();
+        }
+
+        public void Type(int x, int y, string text)
+        {
+            Click(x, y);
+            Xdo("key ctrl+a");
+            Xdo("type \"" + text + "\"");
+        }
+
+        /// <summary>The text of the message box that comes up (copied with Ctrl+C), which is then closed.</summary>
+        public string Message()
+        {
+            string text = null;
+            Until(() =>
+            {
+                Xdo("key ctrl+c");
+                string[] parts = Clipboard().Replace("\r", "").Split(new[] { "---------------------------\n" }, StringSplitOptions.None);
+                text = parts.Length > 3 ? parts[2].TrimEnd('\n') : null;
+                return text != null;
+            }, 40);
+            Xdo("key Return");
+            Start("xclip", "-selection clipboard -i /dev/null", Dir).WaitForExit();
+            return text;
+        }
+
+        /// <summary>The pid in the service's lock file while that process lives, else 0.</summary>
+        public int ServicePid()
+        {
+            try
+            {
+                int pid = int.Parse(File.ReadAllText(Lock).Trim());
+                return File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Trim()[0] != 'Z' ? pid : 0;
+            }
+            catch (Exception) { return 0; }
+        }
+
+        public void StartService()
+        {
+            Run("mono-service", "-l:" + Lock + " -d:" + Windir + " " + Path.Combine(Root, "004_AFSService", "bin", "AFSService.exe"));
+            Until(() => ServicePid() != 0);
+        }
+
+        public void Signal(string signal)
+        {
+            int pid = ServicePid();
+            if (pid != 0)
+                Run("kill", "-" + signal + " " + pid);
+        }
+
+        public void Dispose()
+        {
+            if (!App.HasExited)
+                App.Kill();
+            if (ServicePid() != 0)
+            {
+                Signal("CONT");
+                Signal("TERM");
+                Until(() => ServicePid() == 0);
+            }
+            foreach (Process p in new[] { trayer, xvfb })
+            {
+                p.Kill();
+                p.WaitForExit();
+            }
+            Directory.Delete(Dir, true);
+        }
+
+        static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "AFS.sln")))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+    }
+}
