@@ -12,11 +12,11 @@ namespace Controller.Tests
     /// </summary>
     public class ControllerTests
     {
-        static readonly int Port = 17000 + Process.GetCurrentProcess().Id % 400;
-        const string RootConf = "[AFSNET]\noutPort=17901\ninPort=17902\n[SYNC]\nroot=true\nignoreDir=Network;\n";
-        static readonly string Password = new Crypto(Crypto.SymmProvEnum.DES).Encrypting("s3cret");
+        private static readonly int Port = 17000 + Process.GetCurrentProcess().Id % 400;
+        private const string RootConf = "[AFSNET]\noutPort=17901\ninPort=17902\n[SYNC]\nroot=true\nignoreDir=Network;\n";
+        private static readonly string Password = new Crypto(Crypto.SymmProvEnum.DES).Encrypting("s3cret");
 
-        static string ChildConf(string parent, string proxy = "127.0.0.2")
+        private static string ChildConf(string parent, string proxy = "127.0.0.2")
         {
             return "[AFSNET]\noutPort=" + (Port + 500) + "\ninPort=17902\n[SYNC]\nroot=false\nsyncNow=true\nsyncInterval=4\nparent=" + parent +
                 "\nretries=2\nagmconFile=upd.txt\nparentVirtualDir=afs\nignoreDir=Network;/logs;\n[PROXY]\nproxyServer=" + proxy +
@@ -24,20 +24,29 @@ namespace Controller.Tests
         }
 
         // The settings window's fields (x, y).
-        static readonly int[] OutPort = { 297, 262 }, Interval = { 780, 317 }, Retries = { 780, 349 }, UpdateFile = { 750, 382 },
-            ParentPort = { 710, 412 }, ParentServer = { 690, 452 }, VirtualDir = { 690, 492 }, ProxyServer = { 427, 366 },
-            ProxyPort = { 427, 390 }, ProxyUser = { 427, 414 };
-        const int Save = 630, Buttons = 600;
+        private static readonly int[] OutPort = { 297, 262 };
+        private static readonly int[] Interval = { 780, 317 };
+        private static readonly int[] Retries = { 780, 349 };
+        private static readonly int[] UpdateFile = { 750, 382 };
+        private static readonly int[] ParentPort = { 710, 412 };
+        private static readonly int[] ParentServer = { 690, 452 };
+        private static readonly int[] VirtualDir = { 690, 492 };
+        private static readonly int[] ProxyServer = { 427, 366 };
+        private static readonly int[] ProxyPort = { 427, 390 };
+        private static readonly int[] ProxyUser = { 427, 414 };
+        private const int Save = 630;
+        private const int Buttons = 600;
 
-        static bool Checked(Desktop d, int x, int y)
+        private static bool Checked(Desktop d, int x, int y)
         {
             return d.Darkest(x - 5, y - 5, 10, 10) < 0.2;
         }
 
-        static void OpenSettings(Desktop d)
+        private static void OpenSettings(Desktop d)
         {
             d.Menu(4);
             Desktop.Until(() => d.Window("AFS Settings"));
+            d.Ready(OutPort[0], OutPort[1]);
         }
 
         [Fact]
@@ -45,19 +54,18 @@ namespace Controller.Tests
         {
             using (Desktop d = new Desktop(RootConf))
             {
-                Assert.Equal(new[] { false, false, false, true }, d.MenuStates());
+                d.MenuShows(false, false, false, true);
 
                 d.StartService();
-                Desktop.Until(() => d.MenuStates()[0]);
-                Assert.Equal(new[] { true, false, false, false }, d.MenuStates());
+                d.MenuShows(true, false, false, false);
 
                 // A frozen service holds its SIGTERM: the stop stays pending and nothing is enabled.
                 d.Signal("STOP");
                 d.Menu(0);
-                Desktop.Until(() => Array.IndexOf(d.MenuStates(), true) == -1);
+                d.MenuShows(false, false, false, false);
 
                 d.Signal("CONT");
-                Desktop.Until(() => d.MenuStates()[3]);
+                d.MenuShows(false, false, false, true);
             }
         }
 
@@ -69,12 +77,12 @@ namespace Controller.Tests
                 d.Menu(3);
                 Desktop.Until(() => d.ServicePid() != 0);
                 Assert.Contains("AFSService.exe", File.ReadAllText("/proc/" + d.ServicePid() + "/cmdline"));
-                Desktop.Until(() => d.MenuStates()[0]);
+                d.MenuShows(true, false, false, false);
 
                 d.Menu(0);
                 // mono-service deletes its lock file once OnStop has run.
                 Desktop.Until(() => d.ServicePid() == 0 && !File.Exists(d.Lock));
-                Desktop.Until(() => d.MenuStates()[3]);
+                d.MenuShows(false, false, false, true);
             }
         }
 
@@ -83,8 +91,8 @@ namespace Controller.Tests
         {
             using (Desktop d = new Desktop(ChildConf("https://127.0.0.1:8443")))
             {
-                d.Click(Desktop.IconX, Desktop.IconY, 2);
-                Desktop.Until(() => d.Window("AFS Settings"));
+                Desktop.Until(() => d.Click(Desktop.IconX, Desktop.IconY, 2), () => d.Window("AFS Settings"));
+                d.Ready(OutPort[0], OutPort[1]);
                 Assert.Equal((Port + 500).ToString(), d.Text(OutPort[0], OutPort[1]));
                 Assert.False(Checked(d, 543, 260)); // root
                 Assert.True(Checked(d, 543, 276)); // sync now
@@ -113,7 +121,7 @@ namespace Controller.Tests
             {
                 string before = File.ReadAllText(d.Conf);
                 OpenSettings(d);
-                var cases = new[]
+                Tuple<int[], string, string>[] cases = new[]
                 {
                     Tuple.Create(OutPort, "17901", "Output port is not valid"),
                     Tuple.Create(Interval, "4", "Synchronization interval is not valid"),
@@ -121,7 +129,7 @@ namespace Controller.Tests
                     Tuple.Create(ParentPort, "8080", "Parent server port is not valid"),
                     Tuple.Create(ProxyPort, "3128", "Proxy server port is not valid"),
                 };
-                foreach (var c in cases)
+                foreach (Tuple<int[], string, string> c in cases)
                 {
                     d.Type(c.Item1[0], c.Item1[1], "x1");
                     d.Click(Save, Buttons);
@@ -209,11 +217,10 @@ namespace Controller.Tests
                 // HOME is <AFSPath>/Logs: the dialog's "Personal" node.
                 for (int i = 0; i < 2; i++)
                 {
-                    d.Click(373, 473);
-                    Desktop.Until(() => d.Window("Browse For Folder"));
-                    d.Click(445, 296);
-                    d.Click(522, 505);
-                    Desktop.Until(() => !d.Window("Browse For Folder"));
+                    Desktop.Until(() => d.Click(373, 473), () => d.Window("Browse For Folder"));
+                    // The dialog takes input once the node shows selected.
+                    Desktop.Until(() => d.Click(445, 296), () => d.Pixel(445, 290) == "316AC5");
+                    Desktop.Until(() => d.Click(522, 505), () => !d.Window("Browse For Folder"));
                 }
                 d.Click(205, 495); // Network
                 d.Click(400, 473);
@@ -231,19 +238,19 @@ namespace Controller.Tests
                 d.Menu(5);
                 Desktop.Until(() => d.Window("About AFS Sync Controller"));
                 d.Menu(6);
-                Assert.True(d.App.WaitForExit(10000));
+                Desktop.Until(() => d.App.HasExited);
                 Assert.NotEqual(Desktop.BlankIcon, d.Pixel(Desktop.IconX, Desktop.IconY));
             }
         }
 
-        static void RunSite(string args)
+        private static void RunSite(string args)
         {
             Process p = Process.Start(new ProcessStartInfo("bash", Path.Combine(Desktop.Root, "003_AFS", "run-site.sh") + " " + args) { UseShellExecute = false });
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
         }
 
-        static void Copy(string from, string to)
+        private static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))

@@ -11,18 +11,25 @@ namespace Controller.Tests
     /// The tray program as a user runs it: its own Xvfb display with trayer, a windir whose aamsettings.ini names a
     /// temporary AFS folder (bin/SyncService.conf, Network/, Logs/; HOME is Logs/), AFSSyncController.exe started from
     /// its folder (which holds Icos/), the real AFSService.exe behind it. Driven with xdotool, read with import and xclip.
+    /// A window is mapped before it takes input: every action whose effect can be seen is repeated until it is seen.
     /// </summary>
     public class Desktop : IDisposable
     {
         public static readonly string Root = FindRoot();
-        static int count;
-        public readonly string Dir, AfsPath, Conf, Lock, Windir;
-        readonly string display;
-        readonly Process xvfb, trayer;
+        private static int count;
+        public readonly string Dir;
+        public readonly string AfsPath;
+        public readonly string Conf;
+        public readonly string Lock;
+        public readonly string Windir;
         public readonly Process App;
+        private readonly string display;
+        private readonly Process xvfb;
+        private readonly Process trayer;
 
         // The tray icon, the menu rows (Stop, Pause, Continue, Start, Edit Settings, About, Exit) and the icons' colour.
-        public const int IconX = 1010, IconY = 12;
+        public const int IconX = 1010;
+        public const int IconY = 12;
         public static readonly int[] Rows = { 25, 44, 63, 82, 107, 132, 151 };
         public const string BlankIcon = "FFFFFF";
 
@@ -41,16 +48,25 @@ namespace Controller.Tests
             Conf = Path.Combine(AfsPath, "bin", "SyncService.conf");
             File.WriteAllText(Conf, conf);
             Lock = Path.Combine(Windir, "AFSService.lock");
-            xvfb = Start("Xvfb", display + " -screen 0 1024x768x24", Dir);
-            Until(() => File.Exists("/tmp/.X11-unix/X" + n));
-            trayer = Start("trayer", "--edge top --align right --widthtype request --height 24", Dir);
-            Thread.Sleep(1000);
-            App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Root, "001_AFSSyncController", "bin"));
-            Until(() => Pixel(IconX, IconY) == BlankIcon);
-            Thread.Sleep(1000); // the first status tick
+            xvfb = Start("Xvfb", display + " -noreset -screen 0 1024x768x24", Dir);
+            try
+            {
+                // A socket or lock file left by an earlier run proves nothing: the display answers once Xvfb is up
+                // (-noreset: without it Xvfb resets when that first client leaves, and refuses trayer meanwhile).
+                Until(() => Pixel(0, 0) != "");
+                trayer = Start("trayer", "--edge top --align right --widthtype request --height 24", Dir);
+                Until(() => Run("xdotool", "search --onlyvisible --class trayer").Trim() != "");
+                App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Root, "001_AFSSyncController", "bin"));
+                Until(() => Pixel(IconX, IconY) == BlankIcon);
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
         }
 
-        Process Start(string file, string args, string dir, bool output = false)
+        private Process Start(string file, string args, string dir, bool output = false)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = output };
             psi.EnvironmentVariables["DISPLAY"] = display;
@@ -68,14 +84,31 @@ namespace Controller.Tests
             return output;
         }
 
-        public static void Until(Func<bool> condition, int seconds = 20)
+        public static void Until(Func<bool> condition, int seconds = 30)
+        {
+            Assert.True(Within(condition, seconds), "timed out");
+        }
+
+        /// <summary>Does the action until its effect is seen: one taken before the window took input is lost.</summary>
+        public static void Until(Action action, Func<bool> effect)
+        {
+            Until(() =>
+            {
+                action();
+                return Within(effect, 5);
+            }, 60);
+        }
+
+        private static bool Within(Func<bool> condition, int seconds)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                if (DateTime.Now > end)
+                    return false;
                 Thread.Sleep(200);
             }
+            return true;
         }
 
         public string Pixel(int x, int y)
@@ -100,31 +133,39 @@ namespace Controller.Tests
             Xdo("mousemove " + x + " " + y + " click --repeat " + times + " --delay 80 1");
         }
 
-        public void OpenMenu()
+        private bool MenuOpen()
         {
-            Until(() =>
-            {
-                Xdo("mousemove " + IconX + " " + IconY + " click 3");
-                Thread.Sleep(500);
-                return Pixel(1000, 150) != "000000";
-            });
+            return Pixel(1000, 150) != "000000";
+        }
+
+        /// <summary>A right click on the icon opens the menu, and closes it when it is open (it takes no Escape).</summary>
+        private void ShowMenu(bool open)
+        {
+            if (MenuOpen() != open)
+                Until(() => Xdo("mousemove " + IconX + " " + IconY + " click 3"), () => MenuOpen() == open);
         }
 
         public void Menu(int row)
         {
-            OpenMenu();
-            Click(940, Rows[row]);
+            ShowMenu(true);
+            Until(() => Click(940, Rows[row]), () => !MenuOpen());
         }
 
         /// <summary>Which of Stop, Pause, Continue, Start the menu shows enabled (black text).</summary>
         public bool[] MenuStates()
         {
-            OpenMenu();
+            ShowMenu(true);
             bool[] states = new bool[4];
             for (int i = 0; i < 4; i++)
                 states[i] = Darkest(918, Rows[i] - 6, 70, 12) < 0.2;
-            Xdo("key Escape");
+            ShowMenu(false);
             return states;
+        }
+
+        /// <summary>Waits until the menu shows these of Stop, Pause, Continue, Start enabled: the status tick sets them.</summary>
+        public void MenuShows(params bool[] states)
+        {
+            Until(() => string.Join(",", MenuStates()) == string.Join(",", states));
         }
 
         public bool Window(string title)
@@ -137,25 +178,43 @@ namespace Controller.Tests
             return Run("xclip", "-o -selection clipboard");
         }
 
+        private void ClearClipboard()
+        {
+            Start("xclip", "-selection clipboard -i /dev/null", Dir).WaitForExit();
+        }
+
+        /// <summary>The text of a field, copied with Ctrl+C: empty while its window takes no input.</summary>
         public string Text(int x, int y)
         {
+            ClearClipboard();
             Click(x, y);
             Xdo("key ctrl+a");
             Xdo("key ctrl+c");
             return Clipboard();
         }
 
+        /// <summary>Waits until a window takes input: the field at x, y shows the text loaded into it.</summary>
+        public void Ready(int x, int y)
+        {
+            Until(() => Text(x, y) != "");
+        }
+
         public void Type(int x, int y, string text)
         {
-            Click(x, y);
-            Xdo("key ctrl+a");
-            Xdo("type \"" + text + "\"");
+            Until(() =>
+            {
+                Click(x, y);
+                Xdo("key ctrl+a");
+                Xdo("type \"" + text + "\"");
+                return Text(x, y) == text;
+            });
         }
 
         /// <summary>The text of the message box that comes up (copied with Ctrl+C), which is then closed.</summary>
         public string Message()
         {
             string text = null;
+            ClearClipboard();
             Until(() =>
             {
                 Xdo("key ctrl+c");
@@ -164,7 +223,7 @@ namespace Controller.Tests
                 return text != null;
             }, 40);
             Xdo("key Return");
-            Start("xclip", "-selection clipboard -i /dev/null", Dir).WaitForExit();
+            ClearClipboard();
             return text;
         }
 
@@ -176,7 +235,10 @@ namespace Controller.Tests
                 int pid = int.Parse(File.ReadAllText(Lock).Trim());
                 return File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Trim()[0] != 'Z' ? pid : 0;
             }
-            catch (Exception) { return 0; }
+            catch (Exception)
+            {
+                return 0;
+            }
         }
 
         public void StartService()
@@ -194,23 +256,25 @@ namespace Controller.Tests
 
         public void Dispose()
         {
-            if (!App.HasExited)
+            if (App != null && !App.HasExited)
                 App.Kill();
             if (ServicePid() != 0)
             {
                 Signal("CONT");
-                Signal("TERM");
-                Until(() => ServicePid() == 0);
+                Until(() => Signal("TERM"), () => ServicePid() == 0);
             }
+            // SIGTERM lets Xvfb remove its socket and lock file.
             foreach (Process p in new[] { trayer, xvfb })
             {
-                p.Kill();
+                if (p == null)
+                    continue;
+                Run("kill", "-TERM " + p.Id);
                 p.WaitForExit();
             }
             Directory.Delete(Dir, true);
         }
 
-        static string FindRoot()
+        private static string FindRoot()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "AFS.sln")))
