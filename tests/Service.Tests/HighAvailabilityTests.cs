@@ -8,12 +8,13 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Renlaza.Common.Communication.Component;
+using RenlazaClassLibrary.Encryption;
 using Xunit;
 
 namespace Service.Tests
 {
     /// <summary>
-    /// High availability: service A runs in a loopback-only network namespace, where Mono's
+    /// High availability: service A and its site (port 80) run in a loopback-only network namespace, where Mono's
     /// Dns.GetHostEntry(Dns.GetHostName()) gives 127.0.0.1. The test plays peer B (127.0.0.3): its Server and its
     /// site on port 80. A relay gives the namespace the database.
     /// </summary>
@@ -29,7 +30,7 @@ namespace Service.Tests
         private readonly ServiceRun a;
         private readonly List<string> toB = new List<string>();
         private TcpListener relay;
-        private MiniHttp siteA, siteB;
+        private MiniHttp siteB;
         private Server serverB;
 
         public HighAvailabilityTests()
@@ -39,7 +40,6 @@ namespace Service.Tests
             {
                 relay = new TcpListener(IPAddress.Loopback, 5432);
                 relay.Start();
-                siteA = new MiniHttp(19080, head => "");
                 siteB = new MiniHttp(80, head => head.Contains("peer.txt") ? "from B" : head.Contains("queued.txt") ? "queued" : null, "127.0.0.3");
                 serverB = new Server("127.0.0.3", 19003);
             });
@@ -50,6 +50,8 @@ namespace Service.Tests
             serverB.Start();
             a = new ServiceRun("ha", null, "ip netns exec " + ns + " ");
             a.Conf("[SYNC]\nroot=true\n");
+            ServiceRun.Bash("cp -r " + Path.Combine(ServiceRun.Root, "003_AFS", "site") + " " + Path.Combine(a.Dir, "site"));
+            ServiceRun.Bash("ip netns exec " + ns + " bash " + Path.Combine(ServiceRun.Root, "003_AFS", "run-site.sh") + " start " + Path.Combine(a.Dir, "site") + " 80");
         }
 
         private void InNs(Action action)
@@ -105,7 +107,7 @@ namespace Service.Tests
         public void HeartbeatsCopiesDeletesQueueAndTakeOverOfTheDefault()
         {
             ServiceRun.Sql("DELETE FROM afs_high_availability WHERE ip IN ('127.0.0.1', '127.0.0.3')");
-            int idA = (int)ServiceRun.Sql("INSERT INTO afs_high_availability (ip, port, url, is_primary, priority) VALUES ('127.0.0.1', '19001', 'http://127.0.0.1:19080/afs/', 0, 2) RETURNING id");
+            int idA = (int)ServiceRun.Sql("INSERT INTO afs_high_availability (ip, port, url, is_primary, priority) VALUES ('127.0.0.1', '19001', 'http://127.0.0.1/afs/', 0, 2) RETURNING id");
             int idB = (int)ServiceRun.Sql("INSERT INTO afs_high_availability (ip, port, url, is_primary, priority) VALUES ('127.0.0.3', '19003', 'http://127.0.0.3/afs/', 1, 1) RETURNING id");
             foreach (var setting in new[] { new object[] { 2217, "1" }, new object[] { 2219, "0.1" }, new object[] { 300, "http://127.0.0.3/afs/" } })
                 ServiceRun.Sql("INSERT INTO setting (id, value) VALUES (@p0, @p1) ON CONFLICT (id) DO UPDATE SET value = EXCLUDED.value", setting);
@@ -128,6 +130,18 @@ namespace Service.Tests
             Send("keyDeleteFile =Files_Delivery\\=peer.txt");
             ServiceRun.WaitFor(() => !File.Exists(copy), "A deleted peer.txt");
 
+            // A Network upload to A's site is reported with its folder: B is told to copy Network\7\up.txt, and a
+            // peer told so (A here) fetches it from the reporting site into the same folder.
+            string upload = Path.Combine(a.Dir, "up.txt");
+            File.WriteAllText(upload, "up");
+            string sst = new Crypto(new Crypto.SymmProvEnum()).Encrypting("8");
+            ServiceRun.Bash("ip netns exec " + ns + " curl -sf -F UPLOAD=1 -F FOLDER=7 -F CONS=8 -F 'SST=" + sst + "' -F 'FileName=@" + upload + "' http://127.0.0.1/afs/Network/AS.aspx");
+            string told = "keyNewFileCopy =Network\\7\\=up.txt=" + idA;
+            ServiceRun.WaitFor(() => ToB(told) == 1, "B told to copy the upload");
+            Send(told);
+            string fetched = Path.Combine(a.AfsPath, "Network", "7", "up.txt");
+            ServiceRun.WaitFor(() => File.Exists(fetched) && File.ReadAllText(fetched) == "up", "the upload fetched into Network/7");
+
             // B unreachable: the report is queued for B. A processes what is queued for it on its next timer.
             InNs(() => serverB.Stop());
             Send("keyNewFileReport =Files_Delivery\\=late.txt");
@@ -138,7 +152,7 @@ namespace Service.Tests
             Assert.Equal("queued", File.ReadAllText(Path.Combine(a.AfsPath, "Files_Delivery", "queued.txt")));
 
             // B, ahead by priority, answers no more: A makes itself the default AFS.
-            ServiceRun.WaitFor(() => (string)ServiceRun.Sql("SELECT value FROM setting WHERE id = 300") == "http://127.0.0.1:19080/afs/", "A is the default");
+            ServiceRun.WaitFor(() => (string)ServiceRun.Sql("SELECT value FROM setting WHERE id = 300") == "http://127.0.0.1/afs/", "A is the default");
             a.Stop();
             Assert.Contains("Communication server stopped", a.Log());
         }
@@ -147,7 +161,7 @@ namespace Service.Tests
         {
             a.Stop();
             serverB.Stop();
-            siteA.Dispose();
+            ServiceRun.Bash("bash " + Path.Combine(ServiceRun.Root, "003_AFS", "run-site.sh") + " stop 80");
             siteB.Dispose();
             relay.Stop();
             ServiceRun.Bash("ip netns del " + ns);

@@ -177,18 +177,16 @@ namespace Service.Tests
         [Fact]
         public void TimerRepeatsSyncAndStopEndsIt()
         {
-            using (MiniHttp source = new MiniHttp(PortBase + 1, head => ""))
-            {
-                ServiceRun service = new ServiceRun("timer");
-                service.Conf(Child(source.Url).Replace("syncNow=true", "syncNow=false").Replace("syncInterval=8", "syncInterval=0.0004"));
-                service.Start();
-                service.WaitLog("Synchronization done", 2);
-                service.Stop();
-                Assert.Contains("Finalizada detención del servicio", service.Log());
-                int asked = source.Seen("POST /afs/_as.aspx");
-                System.Threading.Thread.Sleep(3000);
-                Assert.Equal(asked, source.Seen("POST /afs/_as.aspx"));
-            }
+            ServiceRun service = new ServiceRun("timer");
+            service.Conf(Child(parent.Url).Replace("syncNow=true", "syncNow=false").Replace("syncInterval=8", "syncInterval=0.0004"));
+            service.Start();
+            service.WaitLog("Synchronization done", 2);
+            // A file the parent gets after the second sync arrives on a later one.
+            Write(parent.Dir, "Files_Delivery/later.txt", "later");
+            string later = Path.Combine(service.AfsPath, "Files_Delivery/later.txt");
+            ServiceRun.WaitFor(() => File.Exists(later), "the timer's later sync brings later.txt");
+            service.Stop();
+            Assert.Contains("Finalizada detención del servicio", service.Log());
         }
 
         [Fact]

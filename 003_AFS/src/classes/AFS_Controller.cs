@@ -81,7 +81,7 @@ namespace AFS.classes
                 }
                 if (current == null)
                     return;
-                string message = (isDelete ? "keyNewDeleteFile =" : "keyNewFileReport =") + vdir + "=" + name;
+                string message = (isDelete ? "keyNewDeleteFile =" : "keyNewFileReport =") + (vdir.EndsWith("\\") ? vdir : vdir + "\\") + "=" + name;
                 new Client().SendMessage(current.ip, int.Parse(current.port), message);
             }
             catch (Exception ex)

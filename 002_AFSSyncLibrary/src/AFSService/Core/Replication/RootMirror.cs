@@ -185,6 +185,7 @@ namespace AFSService.Core.Replication
 
                 System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
                 string strResult = sr.ReadToEnd().Trim();
+                resp.Close();
                 return strResult;
             }
             catch (WebException ex)
