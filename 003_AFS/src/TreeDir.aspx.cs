@@ -129,7 +129,7 @@ private bool IsAllowDir(string Subdir)
   {
     foreach(string Item in ignoreConfiguredDirs)
     {
-      if(System.IO.Path.Combine(strApp, Item.Replace('\\', System.IO.Path.DirectorySeparatorChar).TrimStart(System.IO.Path.DirectorySeparatorChar)).Equals(Directory))
+      if((strApp + Item.Replace('\\', System.IO.Path.DirectorySeparatorChar)).Equals(Directory))
 			{
 			  respuesta = true;
         break;

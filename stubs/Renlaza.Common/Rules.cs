@@ -19,7 +19,10 @@ namespace Renlaza.Common.Business.Rules
             return new DbConfReader(folder).GetConnection();
         }
 
-        protected static DbCommand Command(DbConnection connection, string sql, params object[] values)
+        /// <summary>
+        /// A command whose values are the parameters @p0, @p1, ... (the site's rules use it too).
+        /// </summary>
+        public static DbCommand Command(DbConnection connection, string sql, params object[] values)
         {
             DbCommand command = connection.CreateCommand();
             command.CommandText = sql;

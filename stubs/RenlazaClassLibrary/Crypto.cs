@@ -7,12 +7,12 @@ namespace RenlazaClassLibrary.Encryption
 
     public class Crypto
     {
+        /// <summary>
+        /// The code uses the default provider only.
+        /// </summary>
         public enum SymmProvEnum
         {
-            DES,
-            RC2,
-            Rijndael,
-            TripleDES
+            DES
         }
 
         private const string Secret = "AFS-Crypto-Key";
@@ -20,13 +20,7 @@ namespace RenlazaClassLibrary.Encryption
 
         public Crypto(SymmProvEnum provider)
         {
-            switch (provider)
-            {
-                case SymmProvEnum.RC2: algorithm = RC2.Create(); break;
-                case SymmProvEnum.Rijndael: algorithm = Rijndael.Create(); break;
-                case SymmProvEnum.TripleDES: algorithm = TripleDES.Create(); break;
-                default: algorithm = DES.Create(); break;
-            }
+            algorithm = DES.Create();
             Rfc2898DeriveBytes derive = new Rfc2898DeriveBytes(Secret, Encoding.ASCII.GetBytes(provider.ToString().PadRight(8, '0')), 1000);
             algorithm.Key = derive.GetBytes(algorithm.KeySize / 8);
             algorithm.IV = derive.GetBytes(algorithm.BlockSize / 8);

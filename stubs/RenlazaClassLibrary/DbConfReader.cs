@@ -7,14 +7,14 @@ namespace RenlazaClassLibrary.Utils
 
     public class DbConfReader
     {
-        public const string FileName = "DbConf.ini";
+        private const string FileName = "DbConf.ini";
+        private readonly string port;
+        private readonly string user;
+        private readonly string password;
 
         public string Server { get; private set; }
-        public string Port { get; private set; }
         public string DataBase { get; private set; }
         public string Engine { get; private set; }
-        public string User { get; private set; }
-        public string Password { get; private set; }
 
         /// <summary>
         /// Reads [DATABASE] of DbConf.ini in directory.
@@ -26,26 +26,11 @@ namespace RenlazaClassLibrary.Utils
                 throw new FileNotFoundException("Database settings not found", file);
             IniReader ini = new IniReader(file);
             Server = ini.ReadValue("DATABASE", "Server", "");
-            Port = ini.ReadValue("DATABASE", "Port", "5432");
+            port = ini.ReadValue("DATABASE", "Port", "5432");
             DataBase = ini.ReadValue("DATABASE", "Database", "");
             Engine = ini.ReadValue("DATABASE", "Engine", "");
-            User = ini.ReadValue("DATABASE", "User", "");
-            Password = ini.ReadValue("DATABASE", "Password", "");
-        }
-
-        public string ConnectionString
-        {
-            get
-            {
-                NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder();
-                builder.Host = Server;
-                builder.Port = int.Parse(Port);
-                builder.Database = DataBase;
-                builder.Username = User;
-                builder.Password = Password;
-                builder.Timeout = 5;
-                return builder.ConnectionString;
-            }
+            user = ini.ReadValue("DATABASE", "User", "");
+            password = ini.ReadValue("DATABASE", "Password", "");
         }
 
         /// <summary>
@@ -53,7 +38,14 @@ namespace RenlazaClassLibrary.Utils
         /// </summary>
         public DbConnection GetConnection()
         {
-            NpgsqlConnection connection = new NpgsqlConnection(ConnectionString);
+            NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder();
+            builder.Host = Server;
+            builder.Port = int.Parse(port);
+            builder.Database = DataBase;
+            builder.Username = user;
+            builder.Password = password;
+            builder.Timeout = 5;
+            NpgsqlConnection connection = new NpgsqlConnection(builder.ConnectionString);
             connection.Open();
             return connection;
         }

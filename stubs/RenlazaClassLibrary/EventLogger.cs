@@ -2,7 +2,6 @@
 namespace RenlazaClassLibrary.Utils
 {
     using System;
-    using System.Diagnostics;
     using System.IO;
 
     public class EventLogger
@@ -38,11 +37,11 @@ namespace RenlazaClassLibrary.Utils
     public class EventViewer
     {
         /// <summary>
-        /// There is no Windows event log here: the entry goes to the trace listeners.
+        /// There is no Windows event log here: the entry goes to standard error, which mono-service and the site show.
         /// </summary>
         public static void writeInformation(string source, string message)
         {
-            Trace.TraceInformation(source + ": " + message);
+            Console.Error.WriteLine(source + ": " + message);
         }
     }
 }

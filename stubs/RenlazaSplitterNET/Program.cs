@@ -1,5 +1,5 @@
 // Stand-in for RenlazaSplitterNET.exe (the maker's splitter program): joins the parts of a split file.
-// Arguments (one string, commas between): tpl,joinedFile[,url]
+// Argument (one, the pages quote it): tpl,joinedFile[,url]
 // The .tpl lists the part files in order, one name a line, relative to the .tpl's folder.
 namespace RenlazaSplitterNET
 {
@@ -10,7 +10,7 @@ namespace RenlazaSplitterNET
     {
         public static int Main(string[] args)
         {
-            string[] values = string.Join(" ", args).Split(',');
+            string[] values = args.Length == 1 ? args[0].Split(',') : new string[0];
             if (values.Length < 2)
             {
                 Console.Error.WriteLine("usage: RenlazaSplitterNET tpl,joinedFile[,url]");
@@ -19,10 +19,9 @@ namespace RenlazaSplitterNET
             string tpl = LocalPath(values[0]);
             string joined = LocalPath(values[1]);
             string folder = Path.GetDirectoryName(Path.GetFullPath(tpl));
-            string partial = joined + ".joining";
             try
             {
-                using (FileStream output = new FileStream(partial, FileMode.Create))
+                using (FileStream output = new FileStream(joined, FileMode.Create))
                 {
                     foreach (string line in File.ReadAllLines(tpl))
                     {
@@ -32,14 +31,10 @@ namespace RenlazaSplitterNET
                             part.CopyTo(output);
                     }
                 }
-                if (File.Exists(joined))
-                    File.Delete(joined);
-                File.Move(partial, joined);
                 return 0;
             }
             catch (Exception ex)
             {
-                File.Delete(partial);
                 Console.Error.WriteLine(ex.Message);
                 return 1;
             }
@@ -50,7 +45,7 @@ namespace RenlazaSplitterNET
         /// </summary>
         private static string LocalPath(string path)
         {
-            path = path.Trim().Trim('"');
+            path = path.Trim();
             return Path.DirectorySeparatorChar == '/' ? path.Replace('\\', '/') : path;
         }
     }

@@ -12,29 +12,74 @@ using System.IO;
 
 namespace System.ServiceProcess
 {
-    public enum ServiceControllerStatus { Stopped = 1, StartPending, StopPending, Running, ContinuePending, PausePending, Paused }
+    public enum ServiceControllerStatus
+    {
+        Stopped = 1,
+        StartPending,
+        StopPending,
+        Running,
+        ContinuePending,
+        PausePending,
+        Paused
+    }
 
     public class ServiceController : IDisposable
     {
-        static string Setting(string key) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings[key])));
-        static readonly string Exe = Setting("AFSServiceExe"), Lock = Setting("AFSServiceLock");
+        private static readonly string Exe = Setting("AFSServiceExe");
+        private static readonly string Lock = Setting("AFSServiceLock");
         // A Start or Stop sent by this controller and not yet seen through.
-        DateTime startedAt = DateTime.MinValue;
-        bool stopSent;
-        ServiceControllerStatus? status;
+        private DateTime startedAt = DateTime.MinValue;
+        private bool stopSent;
+        private ServiceControllerStatus? status;
 
-        public ServiceController() { }
-        public ServiceController(string name) { ServiceName = name; }
-        public string ServiceName { get; set; }
-        public bool CanStop => Status == ServiceControllerStatus.Running;
-        // AFSSyncService never sets CanPauseAndContinue.
-        public bool CanPauseAndContinue => false;
-        public ServiceControllerStatus Status => status ?? (status = Query()).Value;
-        public void Refresh() { status = null; }
+        public ServiceController()
+        {
+        }
+
+        public ServiceController(string name)
+        {
+        }
+
+        /// <summary>
+        /// There is one service here: its name picks nothing.
+        /// </summary>
+        public string ServiceName
+        {
+            set { }
+        }
+
+        public bool CanStop
+        {
+            get { return Status == ServiceControllerStatus.Running; }
+        }
+
+        /// <summary>
+        /// AFSSyncService never sets CanPauseAndContinue.
+        /// </summary>
+        public bool CanPauseAndContinue
+        {
+            get { return false; }
+        }
+
+        public ServiceControllerStatus Status
+        {
+            get
+            {
+                if (status == null)
+                    status = Query();
+                return status.Value;
+            }
+        }
+
+        public void Refresh()
+        {
+            status = null;
+        }
 
         public void Start()
         {
-            var psi = new ProcessStartInfo("mono-service", "-l:" + Lock + " -d:" + Path.GetDirectoryName(Lock) + " " + Exe) { UseShellExecute = false };
+            ProcessStartInfo psi = new ProcessStartInfo("mono-service", "-l:" + Lock + " -d:" + Path.GetDirectoryName(Lock) + " " + Exe);
+            psi.UseShellExecute = false;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             Process.Start(psi).WaitForExit();
             startedAt = DateTime.Now;
@@ -45,16 +90,30 @@ namespace System.ServiceProcess
         {
             int pid = Pid();
             if (pid != 0)
-                Process.Start(new ProcessStartInfo("kill", "-TERM " + pid) { UseShellExecute = false }).WaitForExit();
+            {
+                ProcessStartInfo psi = new ProcessStartInfo("kill", "-TERM " + pid);
+                psi.UseShellExecute = false;
+                Process.Start(psi).WaitForExit();
+            }
             stopSent = true;
             status = null;
         }
 
-        public void Pause() => throw new InvalidOperationException("The service cannot be paused.");
-        public void Continue() => throw new InvalidOperationException("The service cannot be paused.");
-        public void Dispose() { }
+        public void Pause()
+        {
+            throw new InvalidOperationException("The service cannot be paused.");
+        }
 
-        ServiceControllerStatus Query()
+        public void Continue()
+        {
+            throw new InvalidOperationException("The service cannot be paused.");
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private ServiceControllerStatus Query()
         {
             if (Pid() != 0)
             {
@@ -63,18 +122,35 @@ namespace System.ServiceProcess
             }
             stopSent = false;
             // mono-service writes the lock file a moment after it starts; one that never does is given up on.
-            return DateTime.Now - startedAt < TimeSpan.FromSeconds(30) ? ServiceControllerStatus.StartPending : ServiceControllerStatus.Stopped;
+            if (DateTime.Now - startedAt < TimeSpan.FromSeconds(30))
+                return ServiceControllerStatus.StartPending;
+            return ServiceControllerStatus.Stopped;
         }
 
-        // The lock file's pid while that process lives (and is no zombie), else 0.
-        static int Pid()
+        /// <summary>
+        /// The lock file's pid while that process lives (and is no zombie), else 0.
+        /// </summary>
+        private static int Pid()
         {
             try
             {
                 int pid = int.Parse(File.ReadAllText(Lock).Trim());
-                return File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Trim()[0] != 'Z' ? pid : 0;
+                string state = File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Trim();
+                return state[0] != 'Z' ? pid : 0;
             }
-            catch (Exception) { return 0; }
+            catch (Exception)
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// An appSetting of AFSSyncController.exe.config as a full path: %variables% expanded, relative to the program's folder.
+        /// </summary>
+        private static string Setting(string key)
+        {
+            string value = Environment.ExpandEnvironmentVariables(ConfigurationManager.AppSettings[key]);
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value));
         }
     }
 }

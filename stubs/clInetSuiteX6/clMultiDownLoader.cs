@@ -144,7 +144,8 @@ namespace clInetSuiteX6
             clHttpProxySettings proxy = HttpProxySettings;
             if (!string.IsNullOrEmpty(proxy.Server))
             {
-                request.Proxy = new AllThroughProxy(new Uri("http://" + proxy.Server + ":" + proxy.Port + "/"), new NetworkCredential(proxy.UserName, proxy.Password));
+                // Basic authentication, sent with every request rather than after the proxy's challenge.
+                request.Proxy = new AllThroughProxy(new Uri("http://" + proxy.Server + ":" + proxy.Port + "/"));
                 request.Headers["Proxy-Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(proxy.UserName + ":" + proxy.Password));
             }
             return request;
@@ -157,10 +158,9 @@ namespace clInetSuiteX6
         {
             private readonly Uri address;
 
-            public AllThroughProxy(Uri address, ICredentials credentials)
+            public AllThroughProxy(Uri address)
             {
                 this.address = address;
-                Credentials = credentials;
             }
 
             public ICredentials Credentials { get; set; }

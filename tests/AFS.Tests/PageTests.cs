@@ -68,11 +68,11 @@ namespace AFS.Tests
         }
 
         /// <summary>
-        /// The splitter runs apart from the request: waits for the whole file it writes.
+        /// The splitter runs apart from the request: waits for the whole file it writes (the parts of Split).
         /// </summary>
         private string Joined(params string[] parts)
         {
-            for (int i = 0; i < 100 && !Exists(parts); i++)
+            for (int i = 0; i < 300 && !(Exists(parts) && Read(parts) == "first part|second part"); i++)
                 Thread.Sleep(100);
             return Read(parts);
         }
@@ -292,7 +292,7 @@ namespace AFS.Tests
             string denied = "denied" + id + ".x.aspx";
             Upload(page, denied, "<%@ Page %>", fields);
             Assert.Empty(FilesNamed(denied));
-            Assert.Contains("FILE EXTENSION DENIED : ", site.Log());
+            Assert.Contains(site.Log().Split('\n'), line => line.Contains(action + " | FILE EXTENSION DENIED : ") && line.Contains(denied + " - "));
             Assert.Contains(denied + " - 127.0.0.1", site.Log());
         }
     }

@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using RenlazaClassLibrary.Encryption;
-using RenlazaClassLibrary.Utils;
+using Tests;
 using Xunit;
 
 namespace AFS.Tests
@@ -16,7 +16,6 @@ namespace AFS.Tests
     /// </summary>
     public class SiteFixture : IDisposable
     {
-        public static readonly string Root = FindRoot();
         public readonly int Port = 18000 + Process.GetCurrentProcess().Id % 1000;
         public readonly string SiteDir;
         public readonly HttpClient Http = new HttpClient();
@@ -24,14 +23,12 @@ namespace AFS.Tests
         public SiteFixture()
         {
             SiteDir = Path.Combine(Path.GetTempPath(), "afs-test-site-" + Port);
-            if (Directory.Exists(SiteDir))
-                Directory.Delete(SiteDir, true);
-            Copy(Path.Combine(Root, "003_AFS", "site"), SiteDir);
+            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), SiteDir);
             // Files_Delivery folders left by earlier uploads: Global removes those older than a day at start.
             foreach (string old in new[] { "OldUpload", "Images" })
                 Directory.SetLastWriteTime(Directory.CreateDirectory(Path.Combine(SiteDir, "Files_Delivery", old)).FullName, DateTime.Now.AddDays(-2));
             Directory.CreateDirectory(Path.Combine(SiteDir, "Files_Delivery", "NewUpload"));
-            Script("start " + SiteDir + " " + Port);
+            Shared.RunSite("start " + SiteDir + " " + Port);
         }
 
         public string Url(string page)
@@ -90,48 +87,12 @@ namespace AFS.Tests
 
         public object Sql(string sql, params object[] values)
         {
-            using (var connection = new DbConfReader(InSite("bin")).GetConnection())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                for (int i = 0; i < values.Length; i++)
-                {
-                    var parameter = command.CreateParameter();
-                    parameter.ParameterName = "p" + i;
-                    parameter.Value = values[i];
-                    command.Parameters.Add(parameter);
-                }
-                return command.ExecuteScalar();
-            }
+            return Shared.Sql(InSite("bin"), sql, values);
         }
 
         public void Dispose()
         {
-            Script("stop " + Port);
-        }
-
-        private static void Script(string arguments)
-        {
-            Process process = Process.Start(new ProcessStartInfo("bash", Path.Combine(Root, "003_AFS", "run-site.sh") + " " + arguments) { UseShellExecute = false });
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
-        }
-
-        private static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
-
-        private static string FindRoot()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Directory.Build.props")))
-                dir = Path.GetDirectoryName(dir);
-            return dir;
+            Shared.RunSite("stop " + Port);
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -33,10 +34,11 @@ namespace AFS.Tests
         {
             Write("Sync/listed.txt", "a");
             Write("ServiceDesk/Incidents/7/case.doc", "b");
-            Write("Network/ignored.txt", "c");
+            Write("temp/ignored.txt", "c");
             Write("Images/logo.txt", "d");
             Write("MySoftware/page.cs", "e");
-            Write("bin/SyncService.conf", "[SYNC]\nignoreDir=Network;\n");
+            // An entry as the settings window writes it for <AFSPath>\temp.
+            Write("bin/SyncService.conf", "[SYNC]\nignoreDir=\\temp;\n");
 
             foreach (string page in new[] { "_as.aspx", "_AS.aspx" })
             {
@@ -45,7 +47,7 @@ namespace AFS.Tests
                 Assert.Contains("Sync/listed.txt", listed);
                 Assert.Contains("ServiceDesk/Incidents/7/case.doc", listed);
                 Assert.Contains("Handlers/AFSHandler.ashx", listed);
-                Assert.DoesNotContain(listed, f => f.StartsWith("Network/") || f.StartsWith("Images/") || f.StartsWith("bin/")
+                Assert.DoesNotContain(listed, f => f.StartsWith("temp/") || f.StartsWith("Images/") || f.StartsWith("bin/")
                     || f.StartsWith("logs/") || f.EndsWith(".cs") || f.EndsWith(".aspx") || f.EndsWith(".config"));
             }
             // Without TYPE the page lists nothing.
@@ -66,12 +68,14 @@ namespace AFS.Tests
             Assert.Equal("PostgreSQL", Command("GETENGINE"));
             Assert.Equal("True", Command("SAVELOGS"));
 
-            // The buttons show the same answers in a message box.
+            // The buttons show the same answers in a message box: posted as a browser does, with the page's hidden fields.
             string form = site.Send(HttpMethod.Get, "Testing.aspx").Content.ReadAsStringAsync().Result;
-            string viewState = Regex.Match(form, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            string answer = site.Post("Testing.aspx", "__VIEWSTATE", viewState, "Button3", "Database");
+            List<string> hidden = new List<string>();
+            foreach (Match field in Regex.Matches(form, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+                hidden.AddRange(new[] { field.Groups[1].Value, field.Groups[2].Value });
+            string answer = site.Post("Testing.aspx", hidden.Concat(new[] { "Button3", "Database" }).ToArray());
             Assert.Contains("alert('afs')", answer);
-            answer = site.Post("Testing.aspx", "__VIEWSTATE", viewState, "Button1", "Connected");
+            answer = site.Post("Testing.aspx", hidden.Concat(new[] { "Button1", "Connected" }).ToArray());
             Assert.Contains("alert('True')", answer);
 
             // Wrong settings: no connection.

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using RenlazaClassLibrary.Encryption;
 using RenlazaClassLibrary.Utils;
+using Tests;
 using Xunit;
 
 namespace Controller.Tests
@@ -14,7 +15,7 @@ namespace Controller.Tests
     {
         private static readonly int Port = 17000 + Process.GetCurrentProcess().Id % 400;
         private const string RootConf = "[AFSNET]\noutPort=17901\ninPort=17902\n[SYNC]\nroot=true\nignoreDir=Network;\n";
-        private static readonly string Password = new Crypto(Crypto.SymmProvEnum.DES).Encrypting("s3cret");
+        private static readonly string Password = new Crypto(new Crypto.SymmProvEnum()).Encrypting("s3cret");
 
         private static string ChildConf(string parent, string proxy = "127.0.0.2")
         {
@@ -157,7 +158,7 @@ namespace Controller.Tests
                 Assert.Equal("false", ini.ReadValue("SYNC", "root", ""));
                 Assert.Equal("127.0.0.2", ini.ReadValue("PROXY", "proxyServer", ""));
                 Assert.NotEqual("s3cret", ini.ReadValue("PROXY", "proxyPassword", ""));
-                Assert.Equal("s3cret", new Crypto(Crypto.SymmProvEnum.DES).Decrypting(ini.ReadValue("PROXY", "proxyPassword", "")));
+                Assert.Equal("s3cret", new Crypto(new Crypto.SymmProvEnum()).Decrypting(ini.ReadValue("PROXY", "proxyPassword", "")));
                 Assert.Equal("Network;/logs;", ini.ReadValue("SYNC", "ignoreDir", ""));
                 Desktop.Until(() => d.ServicePid() != 0 && d.ServicePid() != first);
 
@@ -186,10 +187,10 @@ namespace Controller.Tests
         public void TestPostsToTheParentAddressAsTheFieldsSayIt()
         {
             string site = Path.Combine(Path.GetTempPath(), "afs-ctl-site-" + Port);
-            Copy(Path.Combine(Desktop.Root, "003_AFS", "site"), site);
+            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), site);
             try
             {
-                RunSite("start " + site + " " + Port);
+                Shared.RunSite("start " + site + " " + Port);
                 // Nothing answers on port 1: the reason is shown; the address follows the port field to the site.
                 using (Desktop d = new Desktop(ChildConf("http://127.0.0.1:1", "no")))
                 {
@@ -203,7 +204,7 @@ namespace Controller.Tests
             }
             finally
             {
-                RunSite("stop " + Port);
+                Shared.RunSite("stop " + Port);
                 Directory.Delete(site, true);
             }
         }
@@ -241,22 +242,6 @@ namespace Controller.Tests
                 Desktop.Until(() => d.App.HasExited);
                 Assert.NotEqual(Desktop.BlankIcon, d.Pixel(Desktop.IconX, Desktop.IconY));
             }
-        }
-
-        private static void RunSite(string args)
-        {
-            Process p = Process.Start(new ProcessStartInfo("bash", Path.Combine(Desktop.Root, "003_AFS", "run-site.sh") + " " + args) { UseShellExecute = false });
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-        }
-
-        private static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
-            foreach (string dir in Directory.GetDirectories(from))
-                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
     }
 }

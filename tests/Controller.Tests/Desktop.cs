@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Tests;
 using Xunit;
 
 namespace Controller.Tests
@@ -15,7 +16,6 @@ namespace Controller.Tests
     /// </summary>
     public class Desktop : IDisposable
     {
-        public static readonly string Root = FindRoot();
         private static int count;
         public readonly string Dir;
         public readonly string AfsPath;
@@ -56,7 +56,7 @@ namespace Controller.Tests
                 Until(() => Pixel(0, 0) != "");
                 trayer = Start("trayer", "--edge top --align right --widthtype request --height 24", Dir);
                 Until(() => Run("xdotool", "search --onlyvisible --class trayer").Trim() != "");
-                App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Root, "001_AFSSyncController", "bin"));
+                App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Shared.Root, "001_AFSSyncController", "bin"));
                 Until(() => Pixel(IconX, IconY) == BlankIcon);
             }
             catch (Exception)
@@ -133,9 +133,10 @@ namespace Controller.Tests
             Xdo("mousemove " + x + " " + y + " click --repeat " + times + " --delay 80 1");
         }
 
+        /// <summary>The menu's top, where the icon's tooltip (shown below the pointer) never stands.</summary>
         private bool MenuOpen()
         {
-            return Pixel(1000, 150) != "000000";
+            return Pixel(920, 16) != "000000";
         }
 
         /// <summary>A right click on the icon opens the menu, and closes it when it is open (it takes no Escape).</summary>
@@ -243,7 +244,7 @@ namespace Controller.Tests
 
         public void StartService()
         {
-            Run("mono-service", "-l:" + Lock + " -d:" + Windir + " " + Path.Combine(Root, "004_AFSService", "bin", "AFSService.exe"));
+            Run("mono-service", "-l:" + Lock + " -d:" + Windir + " " + Path.Combine(Shared.Root, "004_AFSService", "bin", "AFSService.exe"));
             Until(() => ServicePid() != 0);
         }
 
@@ -272,14 +273,6 @@ namespace Controller.Tests
                 p.WaitForExit();
             }
             Directory.Delete(Dir, true);
-        }
-
-        private static string FindRoot()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "AFS.sln")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            return dir;
         }
     }
 }

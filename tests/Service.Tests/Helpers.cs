@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using RenlazaClassLibrary.Utils;
+using Tests;
 using Xunit;
 
 namespace Service.Tests
@@ -16,7 +16,6 @@ namespace Service.Tests
     /// </summary>
     public class ServiceRun
     {
-        public static readonly string Root = FindRoot();
         public readonly string Dir, Win, AfsPath;
         private readonly string prefix;
 
@@ -45,13 +44,13 @@ namespace Service.Tests
         public void Start()
         {
             File.Delete(LogFile);
-            Bash(prefix + "bash " + Path.Combine(Root, "004_AFSService", "run-service.sh") + " start " + Win);
+            Shared.Bash(prefix + "bash " + Path.Combine(Shared.Root, "004_AFSService", "run-service.sh") + " start " + Win);
             WaitLog("Iniciando el servicio");
         }
 
         public void Stop()
         {
-            Bash("bash " + Path.Combine(Root, "004_AFSService", "run-service.sh") + " stop " + Win);
+            Shared.Bash("bash " + Path.Combine(Shared.Root, "004_AFSService", "run-service.sh") + " stop " + Win);
         }
 
         public void WaitLog(string text, int count = 1)
@@ -71,38 +70,9 @@ namespace Service.Tests
             Assert.True(condition(), what);
         }
 
-        public static void Bash(string command)
-        {
-            Process process = Process.Start(new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardInput = true });
-            process.StandardInput.WriteLine(command);
-            process.StandardInput.Close();
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
-        }
-
         public static object Sql(string sql, params object[] values)
         {
-            using (var connection = new DbConfReader(Path.Combine(Root, "004_AFSService", "bin")).GetConnection())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = sql;
-                for (int i = 0; i < values.Length; i++)
-                {
-                    var parameter = command.CreateParameter();
-                    parameter.ParameterName = "p" + i;
-                    parameter.Value = values[i];
-                    command.Parameters.Add(parameter);
-                }
-                return command.ExecuteScalar();
-            }
-        }
-
-        private static string FindRoot()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Directory.Build.props")))
-                dir = Path.GetDirectoryName(dir);
-            return dir;
+            return Shared.Sql(Path.Combine(Shared.Root, "004_AFSService", "bin"), sql, values);
         }
     }
 

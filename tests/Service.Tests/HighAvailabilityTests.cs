@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Renlaza.Common.Communication.Component;
 using RenlazaClassLibrary.Encryption;
+using Tests;
 using Xunit;
 
 namespace Service.Tests
@@ -35,7 +36,7 @@ namespace Service.Tests
 
         public HighAvailabilityTests()
         {
-            ServiceRun.Bash("ip netns add " + ns + " && ip netns exec " + ns + " ip link set lo up");
+            Shared.Bash("ip netns add " + ns + " && ip netns exec " + ns + " ip link set lo up");
             InNs(() =>
             {
                 relay = new TcpListener(IPAddress.Loopback, 5432);
@@ -50,8 +51,8 @@ namespace Service.Tests
             serverB.Start();
             a = new ServiceRun("ha", null, "ip netns exec " + ns + " ");
             a.Conf("[SYNC]\nroot=true\n");
-            ServiceRun.Bash("cp -r " + Path.Combine(ServiceRun.Root, "003_AFS", "site") + " " + Path.Combine(a.Dir, "site"));
-            ServiceRun.Bash("ip netns exec " + ns + " bash " + Path.Combine(ServiceRun.Root, "003_AFS", "run-site.sh") + " start " + Path.Combine(a.Dir, "site") + " 80");
+            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), Path.Combine(a.Dir, "site"));
+            Shared.RunSite("start " + Path.Combine(a.Dir, "site") + " 80", "ip netns exec " + ns + " ");
         }
 
         private void InNs(Action action)
@@ -135,7 +136,7 @@ namespace Service.Tests
             string upload = Path.Combine(a.Dir, "up.txt");
             File.WriteAllText(upload, "up");
             string sst = new Crypto(new Crypto.SymmProvEnum()).Encrypting("8");
-            ServiceRun.Bash("ip netns exec " + ns + " curl -sf -F UPLOAD=1 -F FOLDER=7 -F CONS=8 -F 'SST=" + sst + "' -F 'FileName=@" + upload + "' http://127.0.0.1/afs/Network/AS.aspx");
+            Shared.Bash("ip netns exec " + ns + " curl -sf -F UPLOAD=1 -F FOLDER=7 -F CONS=8 -F 'SST=" + sst + "' -F 'FileName=@" + upload + "' http://127.0.0.1/afs/Network/AS.aspx");
             string told = "keyNewFileCopy =Network\\7\\=up.txt=" + idA;
             ServiceRun.WaitFor(() => ToB(told) == 1, "B told to copy the upload");
             Send(told);
@@ -161,10 +162,10 @@ namespace Service.Tests
         {
             a.Stop();
             serverB.Stop();
-            ServiceRun.Bash("bash " + Path.Combine(ServiceRun.Root, "003_AFS", "run-site.sh") + " stop 80");
+            Shared.RunSite("stop 80");
             siteB.Dispose();
             relay.Stop();
-            ServiceRun.Bash("ip netns del " + ns);
+            Shared.Bash("ip netns del " + ns);
             ServiceRun.Sql("DELETE FROM afs_high_availability WHERE ip IN ('127.0.0.1', '127.0.0.3')");
             ServiceRun.Sql("DELETE FROM afs_queued_file WHERE notification_message LIKE '%=late.txt=%' OR notification_message LIKE '%=queued.txt=%'");
             ServiceRun.Sql("DELETE FROM setting WHERE id IN (2217, 2219, 300)");

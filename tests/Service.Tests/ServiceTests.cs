@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using RenlazaClassLibrary.Encryption;
+using Tests;
 using Xunit;
 
 namespace Service.Tests
@@ -21,17 +22,15 @@ namespace Service.Tests
         public ParentSite()
         {
             Dir = Path.Combine(Path.GetTempPath(), "afs-svc-parent-" + Port);
-            if (Directory.Exists(Dir))
-                Directory.Delete(Dir, true);
-            ServiceRun.Bash("cp -r " + Path.Combine(ServiceRun.Root, "003_AFS", "site") + " " + Dir);
-            ServiceRun.Bash("bash " + Path.Combine(ServiceRun.Root, "003_AFS", "run-site.sh") + " start " + Dir + " " + Port);
+            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), Dir);
+            Shared.RunSite("start " + Dir + " " + Port);
         }
 
         public string Url => "http://127.0.0.1:" + Port;
 
         public void Dispose()
         {
-            ServiceRun.Bash("bash " + Path.Combine(ServiceRun.Root, "003_AFS", "run-site.sh") + " stop " + Port);
+            Shared.RunSite("stop " + Port);
         }
     }
 
@@ -192,7 +191,7 @@ namespace Service.Tests
         [Fact]
         public void ProjectInstallerIsBuiltIntoTheService()
         {
-            Type installer = Assembly.LoadFrom(Path.Combine(ServiceRun.Root, "004_AFSService", "bin", "AFSService.exe")).GetType("AFSService.ProjectInstaller");
+            Type installer = Assembly.LoadFrom(Path.Combine(Shared.Root, "004_AFSService", "bin", "AFSService.exe")).GetType("AFSService.ProjectInstaller");
             Assert.True(installer.GetCustomAttribute<RunInstallerAttribute>().RunInstaller);
         }
     }

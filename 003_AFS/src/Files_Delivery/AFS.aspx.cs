@@ -413,11 +413,9 @@ namespace AFS.Files_Delivery
               WriteToFile(strFi_Nomb, ref Buffer);
 
               string hashCode = classes.AFS_Controller.GetController().GetMD5FileString(strFi_Nomb);
-
               if ( strFi_Nomb.Substring(strFi_Nomb.LastIndexOf(".")).ToUpper().Equals(".AFSTEST") )
                 File.Delete(strFi_Nomb);
               
-
               if (Request.Params.Get("HASH").Equals(hashCode.ToUpper()) || strFi_Nomb.Substring(strFi_Nomb.LastIndexOf(".")).ToUpper().Equals(".EXE"))
               {
                   Response.Output.Write("True\n");

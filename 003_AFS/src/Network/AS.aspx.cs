@@ -207,7 +207,6 @@ namespace AFS.Network
                         File.Move(fSource[i].FullName, Path.Combine(dTarget, fSource[i].Name));
                     else
                         File.Copy(fSource[i].FullName, Path.Combine(dTarget, fSource[i].Name));
-                    AFS_Controller.GetController().NewFileReport("Network\\" + target, fSource[i].Name, false);
                 }
                 if (Move)
                     or.Logger.logEvent("FILES MOVED : " + dTarget, Action);

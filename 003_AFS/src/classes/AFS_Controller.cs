@@ -96,7 +96,7 @@ namespace AFS.classes
         public bool GetEmailIsPrivate(string projectId)
         {
             using (DbConnection connection = Open())
-            using (DbCommand command = Command(connection, "SELECT email_is_private FROM project WHERE id = @p0", int.Parse(projectId)))
+            using (DbCommand command = RuleBase.Command(connection, "SELECT email_is_private FROM project WHERE id = @p0", int.Parse(projectId)))
             {
                 object value = command.ExecuteScalar();
                 return value is bool && (bool)value;
@@ -106,7 +106,7 @@ namespace AFS.classes
         public bool IsTokenValidate(string token)
         {
             using (DbConnection connection = Open())
-            using (DbCommand command = Command(connection, "SELECT COUNT(*) FROM afs_token WHERE token = @p0 AND expiration > now()", token))
+            using (DbCommand command = RuleBase.Command(connection, "SELECT COUNT(*) FROM afs_token WHERE token = @p0 AND expiration > now()", token))
                 return Convert.ToInt32(command.ExecuteScalar()) > 0;
         }
 
@@ -116,7 +116,7 @@ namespace AFS.classes
         public AFSFileInfo GetDataFile(string guid, bool isEmail)
         {
             using (DbConnection connection = Open())
-            using (DbCommand command = Command(connection,
+            using (DbCommand command = RuleBase.Command(connection,
                 "SELECT id, guid, name, full_path, views, item_id, item_type FROM afs_file WHERE guid = @p0", guid))
             using (DbDataReader reader = command.ExecuteReader())
             {
@@ -138,7 +138,7 @@ namespace AFS.classes
         public void UpdateViews(string guid, int views)
         {
             using (DbConnection connection = Open())
-            using (DbCommand command = Command(connection, "UPDATE afs_file SET views = @p1 WHERE guid = @p0", guid, views))
+            using (DbCommand command = RuleBase.Command(connection, "UPDATE afs_file SET views = @p1 WHERE guid = @p0", guid, views))
                 command.ExecuteNonQuery();
         }
 
@@ -168,20 +168,6 @@ namespace AFS.classes
         private static DbConnection Open()
         {
             return new DbConfReader(WebAppConfiguration.getAppDir()).GetConnection();
-        }
-
-        private static DbCommand Command(DbConnection connection, string sql, params object[] values)
-        {
-            DbCommand command = connection.CreateCommand();
-            command.CommandText = sql;
-            for (int i = 0; i < values.Length; i++)
-            {
-                DbParameter parameter = command.CreateParameter();
-                parameter.ParameterName = "p" + i;
-                parameter.Value = values[i];
-                command.Parameters.Add(parameter);
-            }
-            return command;
         }
     }
 }
