@@ -104,7 +104,9 @@ namespace AFS.Tests
             Assert.Equal("MZ1234", Read("Files_Delivery", name));
 
             Assert.StartsWith("El tamaño de los archivos no coincide!!!!", Upload(page, name + ".003", "third", "SST", SiteFixture.Sst("8"), "HASH", Md5("other")));
-            Assert.StartsWith("No subio!!! Tamanio : 5", Upload(page, "x" + name, "wrong", "X", Md5("4"), "HASH", "#"));
+            string refused = Upload(page, "x" + name, "wrong", "X", Md5("4"), "HASH", "#");
+            Assert.StartsWith("No subio!!! Tamanio : 5", refused);
+            Assert.DoesNotContain(Md5("5"), refused);
             Assert.False(Exists("Files_Delivery", "x" + name));
 
             string listed = site.Post(page, "LIST", "1");
@@ -115,7 +117,10 @@ namespace AFS.Tests
             Assert.Contains(name + "|", listed);
             Assert.DoesNotContain(name + ".tpl|", listed);
 
+            // A join needs the module's security string.
             site.Post(page, "JOIN", "1", "TPL", name + ".tpl");
+            Assert.Contains("FILES DELIVERY | INVALID JOIN FROM", site.Log());
+            site.Post(page, "JOIN", "1", "TPL", name + ".tpl", "SST", SiteFixture.Sst("8"));
             Assert.Equal("first part|second part", Joined("Files_Delivery", folder, name));
             Assert.Contains("FILES DELIVERY | COMMAND : JOIN", site.Log());
         }
@@ -130,7 +135,10 @@ namespace AFS.Tests
             Assert.StartsWith("FALSE\n", Upload(page, "bad.log", "log lines", "UPLOAD", "TRUE", "PATH", pc, "SST", SiteFixture.Sst("8"), "HASH", Md5("x")));
             Assert.False(Exists("Files_Delivery", "ASDLogs", pc, "bad.log"));
 
-            Assert.StartsWith("TRUE\n", site.Post(page, "DEL", "TRUE", "PATH", pc));
+            // A delete needs the module's security string.
+            site.Post(page, "DEL", "TRUE", "PATH", pc);
+            Assert.True(Directory.Exists(site.InSite("Files_Delivery", "ASDLogs", pc)));
+            Assert.StartsWith("TRUE\n", site.Post(page, "DEL", "TRUE", "PATH", pc, "SST", SiteFixture.Sst("8")));
             Assert.False(Directory.Exists(site.InSite("Files_Delivery", "ASDLogs", pc)));
 
             // FILE&DIR&HASH deletes the folder DIR when HASH is the MD5 of FILE.
@@ -157,7 +165,9 @@ namespace AFS.Tests
             Assert.Contains(data + "|", listed);
             Assert.DoesNotContain(report, listed);
 
-            Assert.StartsWith("TRUE\n", site.Post(page, "DEL", "1", "FILE", report));
+            site.Post(page, "DEL", "1", "FILE", report);
+            Assert.True(Exists("Countable_Support", report));
+            Assert.StartsWith("TRUE\n", site.Post(page, "DEL", "1", "FILE", report, "SST", SiteFixture.Sst("7")));
             Assert.False(Exists("Countable_Support", report));
             Assert.Contains("COUNTABLE SUPPORT | DELETE FILE : " + report + " - SUCCESSFUL", site.Log());
         }
@@ -172,6 +182,7 @@ namespace AFS.Tests
                 Assert.Equal(part[1], Read("MySoftware", folder, part[0]));
             }
             Assert.StartsWith("True\n", Upload(page, name, "MZ", "X", Md5("2"), "HASH", "-"));
+            Assert.DoesNotContain(Md5("5"), Upload(page, "x" + name, "wrong", "X", Md5("4"), "HASH", "-"));
             Assert.StartsWith("True\n", Upload(page, "notes" + id + ".txt", "notes", "SST", SiteFixture.Sst("8"), "HASH", "#"));
 
             string listed = site.Post(page, "LIST", "1");
@@ -181,6 +192,8 @@ namespace AFS.Tests
             Assert.Contains("notes" + id + ".txt|", site.Post(page, "LIST", "1", "EXT", "txt"));
 
             site.Post(page, "JOIN", "1", "TPL", name + ".tpl");
+            Assert.Contains("MYSOFTWARE | INVALID JOIN FROM", site.Log());
+            site.Post(page, "JOIN", "1", "TPL", name + ".tpl", "SST", SiteFixture.Sst("8"));
             Assert.Equal("first part|second part", Joined("MySoftware", folder, name));
 
             site.Post(page, "FILE", name, "DIR", folder, "HASH", Md5(name));
@@ -237,6 +250,8 @@ namespace AFS.Tests
             Assert.Contains("a.doc|", site.Post(page, "LIST", "1", "TYPE", "1", "CASE", id));
 
             string[] from = { "TYPESRC", "1", "CONSSRC", id, "CONSTGT", id, "SST", sst };
+            site.Post(page, new[] { "TRANSFER", "1", "TYPETGT", "2" }.Concat(from.Take(6)).Concat(new[] { "SST", SiteFixture.Sst("99") }).ToArray());
+            Assert.True(Exists("ServiceDesk", "Incidents", id, "a.doc"));
             Assert.StartsWith("True\n", site.Post(page, new[] { "COPY", "1", "TYPETGT", "2" }.Concat(from).ToArray()));
             Assert.True(Exists("ServiceDesk", "Problems", id, "a.doc") && Exists("ServiceDesk", "Incidents", id, "a.doc"));
             Assert.StartsWith("True\n", site.Post(page, new[] { "TRANSFER", "1", "TYPETGT", "3" }.Concat(from).ToArray()));
@@ -247,6 +262,9 @@ namespace AFS.Tests
             Assert.False(Exists("ServiceDesk", "Changes", id, "a.doc"));
 
             Assert.StartsWith("True\n", Upload(page, "p" + id + ".jpg", "p", "PHOTO", "1", "SST", sst));
+            // Type 13: General.
+            Assert.StartsWith("True\n", Upload(page, "g.doc", "g", "UPLOAD", "1", "FOLDER", "13", "CONS", id, "SST", sst));
+            Assert.Contains("g.doc|", site.Post(page, "LIST", "1", "TYPE", "13", "CASE", id));
             Assert.Equal("p", Read("ServiceDesk", "Photos", "p" + id + ".jpg"));
         }
 
@@ -290,7 +308,7 @@ namespace AFS.Tests
             Assert.Equal(before + 1, Count(site.Log(), command));
 
             string denied = "denied" + id + ".x.aspx";
-            Upload(page, denied, "<%@ Page %>", fields);
+            Assert.DoesNotContain("True", Upload(page, denied, "<%@ Page %>", fields));
             Assert.Empty(FilesNamed(denied));
             Assert.Contains(site.Log().Split('\n'), line => line.Contains(action + " | FILE EXTENSION DENIED : ") && line.Contains(denied + " - "));
             Assert.Contains(denied + " - 127.0.0.1", site.Log());

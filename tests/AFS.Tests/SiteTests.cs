@@ -127,6 +127,11 @@ namespace AFS.Tests
 
             Assert.Equal(HttpStatusCode.OK, Download("guid=" + guid + "&dataExternal=" + fileId).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, Download("guid=" + guid + "&dataExternal=" + (fileId + 1)).StatusCode);
+
+            // A file kept by its full path.
+            site.Sql("UPDATE afs_file SET full_path = 1, name = @p1 WHERE guid = @p0", guid, site.InSite("ServiceDesk", "Incidents", "full.txt"));
+            Write("ServiceDesk/Incidents/full.txt", "full");
+            Assert.Equal("full", Download("guid=" + guid + "&token=USDK").Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
@@ -150,6 +155,7 @@ namespace AFS.Tests
             Assert.Equal(HttpStatusCode.NotFound, Download("guid=" + guid + "&token=ASDK").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, Download("type=902").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, Download("token=USDK").StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Download("guid=" + Attachment("x")).StatusCode);
         }
 
         [Fact]

@@ -88,6 +88,15 @@ namespace AFS.AFS
         }
 
         /// <summary>
+        /// Whether path is basePath or lies under it.
+        /// </summary>
+        public bool isInsideFolder(string basePath, string path)
+        {
+            string root = Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return (Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// A part of a split file: name.ext.001 or name.ext.tpl
         /// </summary>
         public bool IsPartFile(string name)

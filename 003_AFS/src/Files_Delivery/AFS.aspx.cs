@@ -80,6 +80,11 @@ namespace AFS.Files_Delivery
         or.Logger.logEvent("TPL FILE : " + fileTPL, Action);
         String file = Server.MapPath(".") + "\\" + targ + "\\" + tpl.Substring(0, tpl.LastIndexOf("."));
         or.Logger.logEvent("JOIN : " + file, Action);
+        if (!or.verifySecurityString(Request.Params.Get("SST"), "8") || !IsInsideFolder(Server.MapPath("."), fileTPL) || !IsInsideFolder(Server.MapPath("."), file))
+        {
+          or.Logger.logEvent("INVALID JOIN FROM " + Request.UserHostAddress, Action);
+          return;
+        }
 
         String process = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
         process = process.Substring(0, process.Length - 4) + "\\RenlazaSplitterNET.exe";
@@ -105,7 +110,7 @@ namespace AFS.Files_Delivery
       {
         or.Logger.logEvent("COMMAND : STARTING FOLDER REMOVE - FROM : " + Request.UserHostAddress, Action);
 
-        if (VerifyDeletePath())
+        if (or.verifySecurityString(Request["SST"], "8"))
         {
           or.Logger.logEvent("FOLDER VERIFIED - REQUEST FROM : " + Request.UserHostAddress, Action);
 
@@ -267,7 +272,7 @@ namespace AFS.Files_Delivery
           throw new InvalidOperationException("Invalid folder path");
 
         FileManager.deleteDirectory(deletePath);
-        classes.AFS_Controller.GetController().NewFileReport(@"Files_Delivery\" + subFolder, FileNameAFS, false);
+        classes.AFS_Controller.GetController().NewFileReport(@"Files_Delivery\" + subFolder, FileNameAFS, true);
         or.Logger.logEvent(String.Format("DELETE FOLDER : {0} - SUCCESSFUL", deletePath) , Action);
         Response.Output.Write("TRUE\n");
       }
@@ -324,7 +329,7 @@ namespace AFS.Files_Delivery
 
                     string hashCode = classes.AFS_Controller.GetController().GetMD5FileString(folderPath);
 
-                    if (Request["HASH"].Equals(hashCode.ToUpper()))
+                    if (hashCode.ToUpper().Equals(Request["HASH"]))
                     {
                         Response.Output.Write("TRUE\n");
                     }
@@ -428,7 +433,7 @@ namespace AFS.Files_Delivery
             }
             else
             {
-              Response.Output.Write("No subio!!! Tamanio : "+iLongitudFichero+" , X : "+x);
+              Response.Output.Write("No subio!!! Tamanio : "+iLongitudFichero);
               or.Logger.logEvent("No subio!!! Tamanio : " + iLongitudFichero + " , X : " + x, "00000");
             }
           }
@@ -514,7 +519,7 @@ namespace AFS.Files_Delivery
                   }
                   else
                   {
-                      Response.Output.Write("No subio!!! Tamanio : " + iLongitudFichero + " , X : " + x);
+                      Response.Output.Write("No subio!!! Tamanio : " + iLongitudFichero);
                       or.Logger.logEvent("No subio!!! Tamanio : " + iLongitudFichero + " , X : " + x, "00000");
                   }
               }

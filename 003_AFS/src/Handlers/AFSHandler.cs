@@ -4,6 +4,7 @@ namespace AFS.Handlers
     using System.Net;
     using System.Web;
     using System.IO;
+    using System.Web.Configuration;
     using global::AFS.classes;
     using Renlaza.Common.Entities;
 
@@ -74,7 +75,7 @@ namespace AFS.Handlers
 
             try
             {
-                if ((Type == null && Token == null && Guid == null && DataExternal == null)
+                if ((Type == null && Token == null && DataExternal == null)
                 || (Token == null && Guid == null)
                 || (Type == null && Guid == null)
                 || (Guid == null && DataExternal == null))
@@ -124,7 +125,7 @@ namespace AFS.Handlers
         {
             try
             {
-                if (token == "USDK" || token == "ASDK")
+                if (Array.IndexOf(WebConfigurationManager.AppSettings["ModuleTokens"].Split(','), token) != -1)
                 {
                     return true;
                 }
@@ -184,7 +185,7 @@ namespace AFS.Handlers
 
             if (isEmail && IsPrivate)
             {
-                if (info.views >= 1 && info.views != null)
+                if (info != null && info.views >= 1 && info.views != null)
                 {
                     throw new Exception("400 BadRequest");
                 }
@@ -209,12 +210,13 @@ namespace AFS.Handlers
                     views = 1;
                 }
                 AFS_Controller.GetController().UpdateViews(guid, views);
-                guid = info.Guid;
+                if (info != null)
+                    guid = info.Guid;
             }
             else if (IsExternal && !string.IsNullOrEmpty(DataExternal))
             {
                 int filterSearch = int.Parse(DataExternal);
-                if (filterSearch != info.Id || info.Id == null)
+                if (info == null || filterSearch != info.Id || info.Id == null)
                 {
                     throw new Exception("400 BadRequest");
                 }
@@ -267,7 +269,7 @@ namespace AFS.Handlers
                     }
                     else
                     {
-                        path = FILE + info.Name;
+                        path = new Uri(FILE + info.Name).LocalPath;
                     }
 
                     name = info.Name.Substring(info.Name.LastIndexOf('/') + 1);

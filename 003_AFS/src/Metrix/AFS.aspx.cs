@@ -49,7 +49,8 @@ namespace AFS.Metrix
       if ( !verifyUpload() )
       {
         or.Logger.logEvent("COMMAND : DELETE FILE - " + Request.UserHostAddress, Action);
-        DeleteFile();
+        if (verifyFile())
+          DeleteFile();
         return;
       }
 
@@ -96,9 +97,9 @@ namespace AFS.Metrix
 
     private bool verifyUpload()
     {
-      // Si no tiene ni la variable SST ni la variable DEL, 
+      // Si no tiene la variable DEL,
       // entonces no es una petición de eliminación y debe ser una de subida.
-      if ( Request.Params.Get("SST") == null && Request.Params.Get("DEL") != null )
+      if ( Request.Params.Get("DEL") != null )
         return false;
 
       return true;     
@@ -138,7 +139,8 @@ namespace AFS.Metrix
             if ( FileName.PostedFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST") ) 
               File.Delete(Server.MapPath(strFi_Nomb));
 
-            Response.Output.Write("True\n");
+            if (or.isAValidExtension(strFi_Nomb))
+              Response.Output.Write("True\n");
           }
         }
         catch ( Exception Ex )
@@ -166,7 +168,8 @@ namespace AFS.Metrix
                   if (Request.Files[0].FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
                       File.Delete(Server.MapPath(strFi_Nomb));
 
-                  Response.Output.Write("True\n");
+                  if (or.isAValidExtension(strFi_Nomb))
+                      Response.Output.Write("True\n");
               }
           }
           catch (Exception Ex)
@@ -178,7 +181,7 @@ namespace AFS.Metrix
 
     private void DeleteFile()
     {
-      string file = Request["FILE"].ToString();
+      string file = Request["FILE"];
       try
       {
             string path = string.Empty;
@@ -207,9 +210,11 @@ namespace AFS.Metrix
       if (or.isAValidExtension(strPath))
       {
         // Aperturamos la secuencia de archivo.
-        FileStream Secu_Archi = new FileStream(strPath, FileMode.Create);
-        Secu_Archi.Write(Buffer, 0, Buffer.Length);
-        Secu_Archi.Close();
+        using (FileStream Secu_Archi = new FileStream(strPath, FileMode.Create))
+        {
+          Secu_Archi.Write(Buffer, 0, Buffer.Length);
+          Secu_Archi.Close();
+        }
 
         string nameFileUploaded = Request.Files[0].FileName;
         classes.AFS_Controller.GetController().NewFileReport(@"Countable_Support\", nameFileUploaded, false);

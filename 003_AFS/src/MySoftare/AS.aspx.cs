@@ -67,6 +67,11 @@ namespace AFS.MySoftare
                 or.Logger.logEvent("TPL FILE : " + tpl, Action);
                 string joinfile = Server.MapPath(".") + "\\" + TPLPath + "\\" + TPLFileName.Substring(0, TPLFileName.LastIndexOf("."));
                 or.Logger.logEvent("JOIN : " + joinfile, Action);
+                if (!or.verifySecurityString(Request.Params.Get("SST"), "8") || !or.isInsideFolder(Server.MapPath("."), tpl) || !or.isInsideFolder(Server.MapPath("."), joinfile))
+                {
+                    or.Logger.logEvent("INVALID JOIN FROM " + Request.UserHostAddress, Action);
+                    return;
+                }
 
                 string exec = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 exec = exec.Substring(0, exec.Length - 4) + "\\RenlazaSplitterNET.exe";
@@ -74,7 +79,7 @@ namespace AFS.MySoftare
                 or.Logger.logEvent("PROCESS : " + exec + " ARGUMENTS : \"" + tpl + "\" \"" + joinfile + "\"", Action);
                 or.Logger.logEvent(exec + " " + tpl + "," + joinfile, Action);
 
-                Process.Start(exec, "\"" + tpl + "," + joinfile + "," + urlPath + "\"");
+                Process.Start(exec, "\"" + (tpl + "," + joinfile + "," + urlPath).Replace("\"", "") + "\"");
 
                 or.Logger.logEvent("SPLIT FILE : " + joinfile, Action);
 
@@ -275,7 +280,7 @@ namespace AFS.MySoftare
                         }
                         else
                         {
-                            Response.Output.Write("No subio!!! Tamanio : " + nFileLen + " , X : " + hashCode);
+                            Response.Output.Write("No subio!!! Tamanio : " + nFileLen);
                             or.Logger.logEvent("No subio!!! Tamanio : " + nFileLen + " , X : " + hashCode, "00000");
                         }
                     }
@@ -292,11 +297,13 @@ namespace AFS.MySoftare
             if (or.isAValidExtension(strPath))
             {
                 // Create a file
-                FileStream newFile = new FileStream(strPath, FileMode.Create);
-                // Write data to the file
-                newFile.Write(Buffer, 0, Buffer.Length);
-                // Close file
-                newFile.Close();
+                using (FileStream newFile = new FileStream(strPath, FileMode.Create))
+                {
+                    // Write data to the file
+                    newFile.Write(Buffer, 0, Buffer.Length);
+                    // Close file
+                    newFile.Close();
+                }
                 //report new file to manager
                 AFS_Controller.GetController().NewFileReport("MySoftware\\", FileNameAFS, false);
                 or.Logger.logEvent("FILE UPLOADED : " + strPath + " - " + Request.UserHostAddress, Action);
@@ -324,7 +331,7 @@ namespace AFS.MySoftare
                     return;
                 }
                 FileManager.deleteDirectory(fullFolderPath);
-                AFS_Controller.GetController().NewFileReport("MySoftware\\", FileNameAFS, false);
+                AFS_Controller.GetController().NewFileReport("MySoftware\\", FileNameAFS, true);
                 or.Logger.logEvent(string.Format("DELETE FOLDER {0}...OK", fullFolderPath), Action);
             }
             catch(Exception ex)

@@ -247,10 +247,11 @@ namespace AFS.Network
 
                         if (FileName.PostedFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
                         {
-                            File.Delete(Server.MapPath(strFileName));
+                            File.Delete(Server.MapPath(".") + "\\" + folder + "\\" + strFileName);
                         }
 
-                        Response.Output.Write("True\n");
+                        if (or.isAValidExtension(strFileName))
+                            Response.Output.Write("True\n");
                     }
                 }
                 catch (Exception ex)
@@ -284,10 +285,11 @@ namespace AFS.Network
 
                             if (Request.Files[0].FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
                             {
-                                File.Delete(Server.MapPath(strFileName));
+                                File.Delete(Server.MapPath(".") + "\\" + folder + "\\" + strFileName);
                             }
 
-                            Response.Output.Write("True\n");
+                            if (or.isAValidExtension(strFileName))
+                                Response.Output.Write("True\n");
                         }
                     }
                     catch (Exception ex)
@@ -315,11 +317,13 @@ namespace AFS.Network
                     Directory.CreateDirectory(strDir);
                 }
                 // Create a file
-                FileStream newFile = new FileStream(strPath, FileMode.Create);
-                // Write data to the file
-                newFile.Write(Buffer, 0, Buffer.Length);
-                // Close file
-                newFile.Close();
+                using (FileStream newFile = new FileStream(strPath, FileMode.Create))
+                {
+                    // Write data to the file
+                    newFile.Write(Buffer, 0, Buffer.Length);
+                    // Close file
+                    newFile.Close();
+                }
                 //report new file to manager
                 AFS_Controller.GetController().NewFileReport("Network\\" + folder, strFileName, false);
                 or.Logger.logEvent("FILE UPLOADED : " + folder + strFileName + " - " + Request.UserHostAddress, Action);
@@ -343,6 +347,8 @@ namespace AFS.Network
 
         private void listFiles()
 		{
+            if (!IsUnderBase(Server.MapPath("."), Server.MapPath(".") + "\\" + Request.Params.Get("FOLDER")))
+                return;
             Response.Output.Write(or.listFiles(Server.MapPath(".") + "\\" + Request.Params.Get("FOLDER"), Request.Params.Get("EXT")));
 			or.Logger.logEvent("FILES LISTED", Action);
         }

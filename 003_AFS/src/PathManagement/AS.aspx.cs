@@ -77,6 +77,11 @@ namespace AFS.PathManagement
                 or.Logger.logEvent("TPL FILE : " + tpl, Action);
 				string joinfile = Server.MapPath(".") + "\\" + DirName + "\\" + TPLFileName.Substring(0, TPLFileName.LastIndexOf("."));
                 or.Logger.logEvent("JOIN : " + joinfile, Action);
+                if (!or.isInsideFolder(Server.MapPath("."), tpl) || !or.isInsideFolder(Server.MapPath("."), joinfile))
+                {
+                    or.Logger.logEvent("INVALID JOIN FROM " + Request.UserHostAddress, Action);
+                    return;
+                }
 
                 string exec = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 exec = exec.Substring(0, exec.Length - 4) + "\\RenlazaSplitterNET.exe";
@@ -84,7 +89,7 @@ namespace AFS.PathManagement
                 or.Logger.logEvent("PROCESS : " + exec + " ARGUMENTS : \"" + tpl + "\" \"" + joinfile + "\"", Action);
                 or.Logger.logEvent(exec + " " + tpl + "," + joinfile, Action);
 
-                Process.Start(exec, "\"" + tpl + "," + joinfile + "\"");
+                Process.Start(exec, "\"" + (tpl + "," + joinfile).Replace("\"", "") + "\"");
 
                 or.Logger.logEvent("SPLIT FILE : " + joinfile, Action);
 
@@ -104,6 +109,8 @@ namespace AFS.PathManagement
 		private void listFiles()
 		{
 			string DirName = Request.Params.Get("ID");
+			if (!or.isInsideFolder(Server.MapPath("."), Server.MapPath(".") + "\\" + DirName))
+				return;
 			Response.Output.Write(or.listFiles(Server.MapPath(".") + "\\" + DirName, "*"));
 		}
 
@@ -158,6 +165,8 @@ namespace AFS.PathManagement
 						string DirName = Request.Params.Get("ID");
 						directory = DirName;
 						DirName = Server.MapPath(".") + "\\" + DirName;
+						if (!or.isInsideFolder(Server.MapPath("."), DirName))
+							throw new ArgumentException("Invalid folder: " + directory);
 						
 						if (!Directory.Exists(DirName))
 						{
@@ -187,7 +196,8 @@ namespace AFS.PathManagement
                             File.Delete(strFileName);
                         }
 
-                        Response.Output.Write("True\n");
+                        if (or.isAValidExtension(strFileName))
+                            Response.Output.Write("True\n");
                     }
                 }
                 catch (Exception ex)
@@ -202,11 +212,13 @@ namespace AFS.PathManagement
             if (or.isAValidExtension(strPath))
             {
                 // Create a file
-                FileStream newFile = new FileStream(strPath, FileMode.Create);
-                // Write data to the file
-                newFile.Write(Buffer, 0, Buffer.Length);
-                // Close file
-                newFile.Close();
+                using (FileStream newFile = new FileStream(strPath, FileMode.Create))
+                {
+                    // Write data to the file
+                    newFile.Write(Buffer, 0, Buffer.Length);
+                    // Close file
+                    newFile.Close();
+                }
                 or.Logger.logEvent("FILE UPLOADED : " + strPath + " - " + Request.UserHostAddress, Action);
                 
 				//report new file to manager

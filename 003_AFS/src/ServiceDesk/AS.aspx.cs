@@ -49,10 +49,13 @@ namespace AFS.ServiceDesk
 				if(this.verifyTransfer())
 				{
 					or.Logger.logEvent("COMMAND : TRANSFER FILE - " + Request.UserHostAddress, Action);
+					if(this.verifyFile())
+					{
 						or.Logger.logEvent("SECURITY PASSED - " + Request.UserHostAddress, Action);
 						string source = this.getDir("TYPESRC", "CONSSRC");
 						string target = this.getDir("TYPETGT", "CONSTGT");
 						this.transferFile(source, target);
+					}
 					return;
 				}
 
@@ -293,9 +296,10 @@ namespace AFS.ServiceDesk
 				    string strFileName = System.IO.Path.GetFileName(myFile.FileName);
 						WriteToFile(Server.MapPath("."), folder, strFileName, ref myData);
 						if(this.FileName.PostedFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
-							System.IO.File.Delete(Server.MapPath(strFileName));
+							System.IO.File.Delete(Server.MapPath(".") + "\\" + folder + strFileName);
 
-						Response.Output.Write("True\n");
+						if(or.isAValidExtension(strFileName.Trim()))
+							Response.Output.Write("True\n");
 					}
 				}catch(System.Exception ex)
 				{or.Logger.logEvent(ex.Message, Action);}
@@ -325,8 +329,9 @@ namespace AFS.ServiceDesk
 					    string strFileName = System.IO.Path.GetFileName(myFile.FileName);
 							WriteToFile(Server.MapPath("."), folder, strFileName, ref myData);
 							if(myFile.FileName.ToUpper().Equals("UPLOADFILE.AFSTEST"))
-								System.IO.File.Delete(Server.MapPath(strFileName));
-							Response.Output.Write("True\n");
+								System.IO.File.Delete(Server.MapPath(".") + "\\" + folder + strFileName);
+							if(or.isAValidExtension(strFileName.Trim()))
+								Response.Output.Write("True\n");
 						}
 					}catch(System.Exception ex)
 					{or.Logger.logEvent(ex.Message, Action);}
@@ -347,13 +352,14 @@ namespace AFS.ServiceDesk
 				System.IO.Directory.CreateDirectory(folderPath);
 			}
 	    // Create a File Stream
-	    System.IO.FileStream newFile = new System.IO.FileStream(filePath, System.IO.FileMode.Create);
-	
-	    // Write data to the file
-	    newFile.Write(Buffer, 0, Buffer.Length);
+	    using (System.IO.FileStream newFile = new System.IO.FileStream(filePath, System.IO.FileMode.Create))
+	    {
+	        // Write data to the file
+	        newFile.Write(Buffer, 0, Buffer.Length);
 
-	    // Close file
-	    newFile.Close();
+	        // Close file
+	        newFile.Close();
+	    }
 			// Se informa al server de los cambios en los archivos
 			global::AFS.classes.AFS_Controller.GetController().NewFileReport("ServiceDesk\\" + folder, strFileName, false);
 			// Se registra en el log del archivo el archivo que se acaba de subir
@@ -413,6 +419,9 @@ namespace AFS.ServiceDesk
 				break;
 			case 12:
 				folder = "Mail";
+				break;
+			case 13:
+				folder = "General";
 				break;
 		}
 		if(!this.isInsideFolder(Server.MapPath(".") + "\\" + folder, Request.Params.Get("CASE")))
