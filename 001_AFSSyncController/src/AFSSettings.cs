@@ -662,16 +662,26 @@ namespace AFSSyncController
 			input.Text=inireader.ReadValue("AFSNET","inPort","").Trim();
 			outport.Text=inireader.ReadValue("AFSNET","outPort","").Trim();
 
-			// Cleared first so root mode shows SSL unchecked. In child mode readSyncFrame sets it
-			// from the parent URL.
+			// Cleared first so root mode shows SSL and Proxy unchecked. In child mode readSyncFrame
+			// sets SSL from the parent URL, and Proxy is checked below when a proxy host is set.
 			chkSsl.Checked = false;
+			chkProxy.Checked = false;
 			// A missing key means root. The comparison ignores case.
 			bool root = inireader.ReadValue("SYNC", "root", "true").Trim().ToUpper().Equals("TRUE");
 			this.readIgnoreList(this.inireader);
 			if(!root)
 			{
 				this.chkRootServer.Checked = false;
-				this.readSyncFrame();
+				// As in chkRootServer_CheckedChanged, a value readSyncFrame cannot parse leaves the
+				// frame enabled with the fields filled before it.
+				try
+				{
+					this.readSyncFrame();
+				}
+				catch(Exception)
+				{
+
+				}
 				string proxyServer = inireader.ReadValue("PROXY", "proxyServer", "").Trim();
 				// Non-root saves write "no" (2 characters) when the proxy is off. A length above 3
 				// is taken to mean a real proxy host.
@@ -683,6 +693,7 @@ namespace AFSSyncController
 			}
 			else
 			{
+				this.chkRootServer.Checked = true;
 				this.disableSyncFrame();
 				this.disableProxyFrame();
 			}
@@ -1065,6 +1076,8 @@ namespace AFSSyncController
 			}
 			System.IO.StreamReader srResponse = new System.IO.StreamReader(webResp.GetResponseStream());
 			srcString = srResponse.ReadToEnd().Trim();
+			srResponse.Close();
+			webResp.Close();
 			return srcString;
 		}
 
@@ -1119,9 +1132,9 @@ namespace AFSSyncController
 				// case. For example, "C:\Inetpub\wwwroot\AFS\Logs" becomes "\logs". Choosing the
 				// root itself gives "", which is skipped.
 				string selectedPath = where.SelectedPath.ToLower().Replace(afsPath.ToLower(),"");
-				// FindString matches by prefix, ignoring case. Any existing entry that starts with
-				// the new path blocks the add.
-				if(lstIgnoreDir.FindString(selectedPath) == -1 && selectedPath.Trim() != string.Empty )
+				// FindStringExact matches the whole entry, ignoring case. Only an existing entry equal
+				// to the new path blocks the add.
+				if(lstIgnoreDir.FindStringExact(selectedPath) == -1 && selectedPath.Trim() != string.Empty )
 				{
 					lstIgnoreDir.Items.Add(selectedPath);
 				}

@@ -105,7 +105,7 @@ namespace AFSSyncController
                     // enabled.
                     case ServiceControllerStatus.Paused:
                         setAnimation();
-                        mobNotifyIcon.Text = "Renlaza File Server Controller\nStarting...";
+                        mobNotifyIcon.Text = "Renlaza File Server Controller\nPaused";
                         mobContextMenu.MenuItems[0].Enabled = false;
                         mobContextMenu.MenuItems[1].Enabled = false;
                         mobContextMenu.MenuItems[2].Enabled = true;
@@ -113,10 +113,15 @@ namespace AFSSyncController
                         break;
                     case ServiceControllerStatus.Running:
                         mobNotifyIcon.Text = "Renlaza File Server Controller\nRunning...";
-                        // A new Icon is loaded from disk on each tick; the path is relative to the
-                        // current working directory, so launching from elsewhere makes this throw
-                        // and ends the program through the catch.
+                        // A new Icon is loaded from disk on each tick, and the one it replaces is
+                        // disposed; the path is relative to the current working directory, so
+                        // launching from elsewhere makes this throw and ends the program through the catch.
+                        Icon previous = mobNotifyIcon.Icon;
                         mobNotifyIcon.Icon = new System.Drawing.Icon("Icos\\play.ico");
+                        if (previous != null)
+                        {
+                            previous.Dispose();
+                        }
                         mobContextMenu.MenuItems[0].Enabled = true;
                         mobContextMenu.MenuItems[1].Enabled = true;
                         mobContextMenu.MenuItems[2].Enabled = false;
@@ -124,7 +129,12 @@ namespace AFSSyncController
                         break;
                     case ServiceControllerStatus.Stopped:
                         mobNotifyIcon.Text = "Renlaza File Server Controller\nStopped";
+                        previous = mobNotifyIcon.Icon;
                         mobNotifyIcon.Icon = new System.Drawing.Icon("Icos\\stop.ico");
+                        if (previous != null)
+                        {
+                            previous.Dispose();
+                        }
                         mobContextMenu.MenuItems[0].Enabled = false;
                         mobContextMenu.MenuItems[1].Enabled = false;
                         mobContextMenu.MenuItems[2].Enabled = false;
@@ -137,7 +147,10 @@ namespace AFSSyncController
                     case ServiceControllerStatus.StartPending:
                     case ServiceControllerStatus.StopPending:
                         setAnimation();
-                        mobNotifyIcon.Text = "Renlaza File Server Controller\nStarting...";
+                        mobNotifyIcon.Text = "Renlaza File Server Controller\n" +
+                            (mobServiceController.Status == ServiceControllerStatus.StopPending ? "Stopping..." :
+                            mobServiceController.Status == ServiceControllerStatus.PausePending ? "Pausing..." :
+                            mobServiceController.Status == ServiceControllerStatus.ContinuePending ? "Continuing..." : "Starting...");
                         mobContextMenu.MenuItems[0].Enabled = false;
                         mobContextMenu.MenuItems[1].Enabled = false;
                         mobContextMenu.MenuItems[2].Enabled = false;
@@ -163,12 +176,17 @@ namespace AFSSyncController
         }
 
         /// <summary>
-        /// Shows frame aniControl, then advances it, wrapping after index 5: frames run
-        /// 0,1,2,3,4,5,0 at one per tick, a full cycle every 3 seconds.
+        /// Shows frame aniControl, disposing the icon it replaces, then advances it, wrapping after
+        /// index 5: frames run 0,1,2,3,4,5,0 at one per tick, a full cycle every 3 seconds.
         /// </summary>
         private void setAnimation()
         {
+            Icon previous = mobNotifyIcon.Icon;
             mobNotifyIcon.Icon = new System.Drawing.Icon("Icos\\" + ani[aniControl]);
+            if (previous != null)
+            {
+                previous.Dispose();
+            }
             // The bound 5 is the last index of ani; adding frames requires raising it.
             if (aniControl < 5)
             {
