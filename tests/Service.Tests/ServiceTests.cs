@@ -117,8 +117,8 @@ namespace Service.Tests
             Assert.Contains("Connection refused", orphan.Log());
             Assert.Equal(new[] { "bin" }, Array.ConvertAll(Directory.GetFileSystemEntries(orphan.AfsPath), Path.GetFileName));
 
-            // A listed entry that would land outside AFSPath is skipped.
-            using (MiniHttp fake = new MiniHttp(PortBase + 2, head => head.Contains("_as.aspx") ? "../outside.txt|Network/in.txt|" : "data"))
+            // A listed entry that would land outside AFSPath is skipped; a failed move is logged, braces and all.
+            using (MiniHttp fake = new MiniHttp(PortBase + 2, head => head.Contains("_as.aspx") ? "../outside.txt|Network/in.txt|Network/{0}|Network/{0}/x|" : "data"))
             {
                 ServiceRun escape = new ServiceRun("escape");
                 escape.Conf(Child(fake.Url));
@@ -126,6 +126,7 @@ namespace Service.Tests
                 escape.WaitLog("Synchronization done");
                 escape.Stop();
                 Assert.Contains("../outside.txt Not Synchronized: path outside", escape.Log());
+                Assert.Contains("Network/{0}/x Not Synchronized", escape.Log());
                 Assert.False(File.Exists(Path.Combine(escape.Dir, "outside.txt")));
                 Assert.Equal("data", File.ReadAllText(Path.Combine(escape.AfsPath, "Network/in.txt")));
             }
@@ -137,9 +138,12 @@ namespace Service.Tests
             using (MiniHttp fake = new MiniHttp(PortBase + 3, head => head.Contains("update.exe") ? "update" : null))
             {
                 string agent = "[RULES]\nURLBasefile=" + fake.Url + "/afs/rules/base.txt\n[UPDATEINFO]\nURLBasefile=" + fake.Url + "/afs/Agent/update.exe\n";
-                using (MiniHttp source = new MiniHttp(PortBase + 4, head => head.Contains("_as.aspx") ? "Agent/aGMCon.ini|" : head.Contains("aGMCon.ini") ? agent : null))
+                using (MiniHttp source = new MiniHttp(PortBase + 4, head => head.Contains("_as.aspx") ? "Agent/aGMCon.ini|Other/aGMCon.ini|"
+                    : head.Contains("Other/") ? "[RULES]\nURLBasefile=base.txt\n" : head.Contains("aGMCon.ini") ? agent : null))
                 {
                     ServiceRun service = new ServiceRun("agent");
+                    // The local release: older than the one offered, read since (its access time is now).
+                    Write(service.AfsPath, "Agent/update.exe", "old", DateTime.Now.AddDays(-1));
                     service.Conf(Child(source.Url, "agmconFile=agmcon.ini\n[AFSNET]\noutPort=5151\n"));
                     service.Start();
                     service.WaitLog("Synchronization done");
@@ -150,6 +154,9 @@ namespace Service.Tests
                     Assert.Contains("URLBasefile=" + host + "Agent/update.exe", local);
                     Assert.Contains("Actualizando Agente", service.Log());
                     Assert.Equal(1, fake.Seen("GET /afs/Agent/update.exe"));
+                    Assert.Equal("update", File.ReadAllText(Path.Combine(service.AfsPath, "Agent/update.exe")));
+                    // A config whose base file names no address is kept as it is.
+                    Assert.Contains("URLBasefile=base.txt", File.ReadAllText(Path.Combine(service.AfsPath, "Other/aGMCon.ini")));
                 }
             }
         }
@@ -186,6 +193,15 @@ namespace Service.Tests
             ServiceRun.WaitFor(() => File.Exists(later), "the timer's later sync brings later.txt");
             service.Stop();
             Assert.Contains("Finalizada detención del servicio", service.Log());
+
+            // A sync stopped by an odd listed path leaves the later ones to run.
+            using (MiniHttp odd = new MiniHttp(PortBase, head => "a\0b|"))
+            {
+                service.Conf(Child(odd.Url).Replace("syncInterval=8", "syncInterval=0.0004"));
+                service.Start();
+                ServiceRun.WaitFor(() => odd.Seen("_as.aspx") >= 3, "syncs after a failed one");
+                service.Stop();
+            }
         }
 
         [Fact]

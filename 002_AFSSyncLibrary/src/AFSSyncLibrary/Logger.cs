@@ -10,6 +10,7 @@ namespace AFSSyncLibrary
     public  class  Logger
     {
         static EventLogger LoggerFile;
+        static string LoggerPath, LoggerDay;
 
         static Logger()
         {
@@ -28,12 +29,18 @@ namespace AFSSyncLibrary
                 Directory.CreateDirectory(strPathFile);
             }
 
-            LoggerFile = new EventLogger(strPathFile + "\\", "AFSSyncService_" + DateTime.Now.ToString("yyyyMMdd"));            
+            LoggerPath = strPathFile + "\\";
         }
 
         public static void WriteLine(TraceLevel Level,string strText, params object[] Aditional)
         {
-            LoggerFile.logEvent("AFS", String.Format(Level.ToString() + " | " + strText, Aditional));
+            string strDay = DateTime.Now.ToString("yyyyMMdd");
+            if (strDay != LoggerDay)
+            {
+                LoggerFile = new EventLogger(LoggerPath, "AFSSyncService_" + strDay);
+                LoggerDay = strDay;
+            }
+            LoggerFile.logEvent("AFS", Level.ToString() + " | " + (Aditional.Length > 0 ? String.Format(strText, Aditional) : strText));
         }
 
         public static void WriteException(Exception ex)

@@ -176,9 +176,9 @@ namespace AFSSyncLibrary
                             clientComponentList.Add(itemCurrent.ip, new Client());
                         }
                       
-                        if (clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), "Id :" + HighAvailabilityAFSId))
+                        if (clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), "Id :" + HighAvailabilityAFSId)
+                            && clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), message))
                         {
-                            clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), message);
                             Console.WriteLine("client report new file...");
                         }
                         else
@@ -286,9 +286,9 @@ namespace AFSSyncLibrary
                             clientComponentList.Add(itemCurrent.ip, new Client());
                         }
 
-                        if (clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), "Id :" + HighAvailabilityAFSId))
+                        if (clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), "Id :" + HighAvailabilityAFSId)
+                            && clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), message))
                         {
-                            clientComponentList[itemCurrent.ip].SendMessage(itemCurrent.ip, int.Parse(itemCurrent.port), message);
                             Console.WriteLine("client report delete file...");
                         }
                         else
@@ -321,14 +321,15 @@ namespace AFSSyncLibrary
             {
                 Directory.CreateDirectory(strPathDir);
             }
+            // download beside the file, which is replaced only once the download is complete
+            WebClient client = new WebClient();
+            client.DownloadFile(sourceFileName, destFileName + ".tmp");
             // File
             if (File.Exists(destFileName))
             {
                 File.Delete(destFileName);
             }
-
-            WebClient client = new WebClient();
-            client.DownloadFile(sourceFileName, destFileName);
+            File.Move(destFileName + ".tmp", destFileName);
             Logger.WriteInfo(" !isAFSRoot  sincronizacion de archivos completa. Desde '{0}' Hasta '{1}'", sourceFileName, destFileName);
         }
 

@@ -102,6 +102,7 @@ namespace AFSService.Core.Replication
             }
             catch (Exception ex)
             {
+                runnig = false;
                 Logger.WriteException(ex);
             }
 		}
@@ -322,19 +323,21 @@ namespace AFSService.Core.Replication
                                             Regex regExNetAdd = new Regex(@"([h]|[H])([t]|[T])([t]|[T])([p]|[P])([:][/][/])+(\w*[.]*[_]*[-]*)*([:]\d*)*");
 
                                             string strBaseFile = ConfigReader.ReadValue("RULES", "URLBasefile", "");
-                                            if (strBaseFile.Length > 1)
+                                            if (regExNetAdd.IsMatch(strBaseFile))
                                             {
                                                 string strReplacedAddress = strBaseFile.Replace(regExNetAdd.Matches(strBaseFile)[0].Value, strNewNetAddress);
                                                 ConfigReader.WriteValue("RULES", "URLBasefile", strReplacedAddress);
                                             }
 
                                             strBaseFile = ConfigReader.ReadValue("UPDATEINFO", "URLBasefile", "");
-                                            if (strBaseFile.Length > 1)
+                                            if (regExNetAdd.IsMatch(strBaseFile))
                                             {
                                                 string strReplacedAddress = strBaseFile.Replace(regExNetAdd.Matches(strBaseFile)[0].Value, strNewNetAddress);
                                                 ConfigReader.WriteValue("UPDATEINFO", "URLBasefile", strReplacedAddress);
                                                 Logger.WriteInfo("Actualizando Agente ... ");
-                                                updateAgent(strBaseFile, strRemmoteF);
+                                                //el release queda en el AFS local en la ruta de su URL, sin el directorio virtual
+                                                string strAgentPath = new Uri(strBaseFile).LocalPath;
+                                                updateAgent(strBaseFile, strAgentPath.Substring(strAgentPath.IndexOf('/', 1) + 1).Replace("/", "\\"));
                                             }
                                         }
 
@@ -388,7 +391,7 @@ namespace AFSService.Core.Replication
             //Si es nulo no existe el archivo  
             if (infoU != null)
             {
-                if (!FIu.Exists || infoU.Date > FIu.LastAccessTime)
+                if (!FIu.Exists || infoU.Date > FIu.LastWriteTime)
                 {
                     mdc.Start(itemU, false);
                     
