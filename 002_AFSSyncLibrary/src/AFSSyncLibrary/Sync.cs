@@ -322,8 +322,8 @@ namespace AFSSyncLibrary
                 Directory.CreateDirectory(strPathDir);
             }
             // download beside the file, which is replaced only once the download is complete
-            WebClient client = new WebClient();
-            client.DownloadFile(sourceFileName, destFileName + ".tmp");
+            using (WebClient client = new WebClient())
+                client.DownloadFile(sourceFileName, destFileName + ".tmp");
             // File
             if (File.Exists(destFileName))
             {
