@@ -31,10 +31,10 @@ namespace Tests
             Bash("rm -rf " + to + " && cp -r " + from + " " + to);
         }
 
-        /// <summary>003_AFS/run-site.sh (start SITE_DIR PORT, or stop PORT), after the prefix (ip netns exec NS).</summary>
+        /// <summary>AFS/run-site.sh (start SITE_DIR PORT, or stop PORT), after the prefix (ip netns exec NS).</summary>
         public static void RunSite(string arguments, string prefix = "")
         {
-            Bash(prefix + "bash " + Path.Combine(Root, "003_AFS", "run-site.sh") + " " + arguments);
+            Bash(prefix + "bash " + Path.Combine(Root, "AFS", "run-site.sh") + " " + arguments);
         }
 
         /// <summary>The first value a statement gives, on the database of DbConf.ini in binDir; values are @p0, @p1, ...</summary>

@@ -2,7 +2,7 @@
 // manager; Mono's ServiceController throws NotImplementedException on Linux), compiled into AFSSyncController in
 // place of the framework's. It controls AFSService.exe run by mono-service: Start runs
 // `mono-service -l:LOCK -d:LOCKDIR EXE` (MONO_IOMAP=all, the rest of the environment inherited; as
-// 004_AFSService/run-service.sh, LOCK is %windir%/AFSService.lock), Stop sends SIGTERM to the lock file's pid
+// AFSService/run-service.sh, LOCK is %windir%/AFSService.lock), Stop sends SIGTERM to the lock file's pid
 // (mono-service then runs OnStop and deletes the lock file). Status is Running while that pid lives, Stopped when
 // none, StartPending/StopPending in between. The exe and the lock file are the appSettings AFSServiceExe and
 // AFSServiceLock of AFSSyncController.exe.config (%variables% expanded, relative to the program's folder).

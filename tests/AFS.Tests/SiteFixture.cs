@@ -12,7 +12,7 @@ using Xunit;
 namespace AFS.Tests
 {
     /// <summary>
-    /// A copy of the built site, started with 003_AFS/run-site.sh on its own port for the tests.
+    /// A copy of the built site, started with AFS/run-site.sh on its own port for the tests.
     /// </summary>
     public class SiteFixture : IDisposable
     {
@@ -23,7 +23,7 @@ namespace AFS.Tests
         public SiteFixture()
         {
             SiteDir = Path.Combine(Path.GetTempPath(), "afs-test-site-" + Port);
-            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), SiteDir);
+            Shared.Copy(Path.Combine(Shared.Root, "AFS", "site"), SiteDir);
             // Files_Delivery folders left by earlier uploads: Global removes those older than a day at start.
             foreach (string old in new[] { "OldUpload", "Images" })
                 Directory.SetLastWriteTime(Directory.CreateDirectory(Path.Combine(SiteDir, "Files_Delivery", old)).FullName, DateTime.Now.AddDays(-2));

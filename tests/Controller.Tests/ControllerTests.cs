@@ -187,7 +187,7 @@ namespace Controller.Tests
         public void TestPostsToTheParentAddressAsTheFieldsSayIt()
         {
             string site = Path.Combine(Path.GetTempPath(), "afs-ctl-site-" + Port);
-            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), site);
+            Shared.Copy(Path.Combine(Shared.Root, "AFS", "site"), site);
             try
             {
                 Shared.RunSite("start " + site + " " + Port);

@@ -56,7 +56,7 @@ namespace Controller.Tests
                 Until(() => Pixel(0, 0) != "");
                 trayer = Start("trayer", "--edge top --align right --widthtype request --height 24", Dir);
                 Until(() => Run("xdotool", "search --onlyvisible --class trayer").Trim() != "");
-                App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Shared.Root, "001_AFSSyncController", "bin"));
+                App = Start("bash", "-c \"exec mono AFSSyncController.exe > " + Dir + "/app.log 2>&1\"", Path.Combine(Shared.Root, "AFSSyncController", "bin"));
                 Until(() => Pixel(IconX, IconY) == BlankIcon);
             }
             catch (Exception)
@@ -244,7 +244,7 @@ namespace Controller.Tests
 
         public void StartService()
         {
-            Run("mono-service", "-l:" + Lock + " -d:" + Windir + " " + Path.Combine(Shared.Root, "004_AFSService", "bin", "AFSService.exe"));
+            Run("mono-service", "-l:" + Lock + " -d:" + Windir + " " + Path.Combine(Shared.Root, "AFSService", "bin", "AFSService.exe"));
             Until(() => ServicePid() != 0);
         }
 

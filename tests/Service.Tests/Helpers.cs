@@ -12,7 +12,7 @@ using Xunit;
 namespace Service.Tests
 {
     /// <summary>
-    /// One AFSService run by 004_AFSService/run-service.sh: its windir (aamsettings.ini), AFSPath and log folder.
+    /// One AFSService run by AFSService/run-service.sh: its windir (aamsettings.ini), AFSPath and log folder.
     /// </summary>
     public class ServiceRun
     {
@@ -44,13 +44,13 @@ namespace Service.Tests
         public void Start()
         {
             File.Delete(LogFile);
-            Shared.Bash(prefix + "bash " + Path.Combine(Shared.Root, "004_AFSService", "run-service.sh") + " start " + Win);
+            Shared.Bash(prefix + "bash " + Path.Combine(Shared.Root, "AFSService", "run-service.sh") + " start " + Win);
             WaitLog("Iniciando el servicio");
         }
 
         public void Stop()
         {
-            Shared.Bash("bash " + Path.Combine(Shared.Root, "004_AFSService", "run-service.sh") + " stop " + Win);
+            Shared.Bash("bash " + Path.Combine(Shared.Root, "AFSService", "run-service.sh") + " stop " + Win);
         }
 
         public void WaitLog(string text, int count = 1)
@@ -72,7 +72,7 @@ namespace Service.Tests
 
         public static object Sql(string sql, params object[] values)
         {
-            return Shared.Sql(Path.Combine(Shared.Root, "004_AFSService", "bin"), sql, values);
+            return Shared.Sql(Path.Combine(Shared.Root, "AFSService", "bin"), sql, values);
         }
     }
 

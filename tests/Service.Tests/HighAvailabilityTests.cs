@@ -51,7 +51,7 @@ namespace Service.Tests
             serverB.Start();
             a = new ServiceRun("ha", null, "ip netns exec " + ns + " ");
             a.Conf("[SYNC]\nroot=true\n");
-            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), Path.Combine(a.Dir, "site"));
+            Shared.Copy(Path.Combine(Shared.Root, "AFS", "site"), Path.Combine(a.Dir, "site"));
             Shared.RunSite("start " + Path.Combine(a.Dir, "site") + " 80", "ip netns exec " + ns + " ");
         }
 

@@ -22,7 +22,7 @@ namespace Service.Tests
         public ParentSite()
         {
             Dir = Path.Combine(Path.GetTempPath(), "afs-svc-parent-" + Port);
-            Shared.Copy(Path.Combine(Shared.Root, "003_AFS", "site"), Dir);
+            Shared.Copy(Path.Combine(Shared.Root, "AFS", "site"), Dir);
             Shared.RunSite("start " + Dir + " " + Port);
         }
 
@@ -207,7 +207,7 @@ namespace Service.Tests
         [Fact]
         public void ProjectInstallerIsBuiltIntoTheService()
         {
-            Type installer = Assembly.LoadFrom(Path.Combine(Shared.Root, "004_AFSService", "bin", "AFSService.exe")).GetType("AFSService.ProjectInstaller");
+            Type installer = Assembly.LoadFrom(Path.Combine(Shared.Root, "AFSService", "bin", "AFSService.exe")).GetType("AFSService.ProjectInstaller");
             Assert.True(installer.GetCustomAttribute<RunInstallerAttribute>().RunInstaller);
         }
     }

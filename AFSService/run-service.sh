@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Runs the synchronization service 004_AFSService/bin/AFSService.exe under mono-service.
+# Runs the synchronization service AFSService/bin/AFSService.exe under mono-service.
 #   run-service.sh start DIR   DIR is windir (its aamsettings.ini gives [AFS] AFSPath) and the working folder
 #   run-service.sh stop DIR    SIGTERM to the pid in DIR/AFSService.lock: the service's OnStop runs
 set -e

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the AFS site at http://127.0.0.1:PORT/afs/ : PostgreSQL with the schema, fastcgi-mono-server4 behind nginx.
-#   run-site.sh [start] [SITE_DIR] [PORT]   (defaults: 003_AFS/site, 8080)
+#   run-site.sh [start] [SITE_DIR] [PORT]   (defaults: AFS/site, 8080)
 #   run-site.sh stop [PORT]
 # Its files (nginx.conf, logs, pids) are in /tmp/afs-site-PORT.
 set -e
