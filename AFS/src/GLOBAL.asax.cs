@@ -73,7 +73,7 @@ namespace AFS
     protected void Application_Error(Object sender, EventArgs e)
     { 
       String action = "AFS0000000000000000";
-      Logger.logEvent(Server.GetLastError().Message.ToString(),action);
+      Logger.logEvent(Server.GetLastError().Message,action);
     }
 
     protected void Session_End(Object sender, EventArgs e)

@@ -187,8 +187,8 @@ private bool IsAllowDir(string Subdir)
      */
     private string[] getIgnoreList()
     {
-      string cfraranda=getAfsRootDir() + "\\bin\\SyncService.conf";
-      RenlazaClassLibrary.Utils.IniReader iReader = new  RenlazaClassLibrary.Utils.IniReader(cfraranda);
+      string configPath=getAfsRootDir() + "\\bin\\SyncService.conf";
+      RenlazaClassLibrary.Utils.IniReader iReader = new  RenlazaClassLibrary.Utils.IniReader(configPath);
       string[] respuesta = new string[]{};
       string listaDir = iReader.ReadValue("SYNC", "ignoreDir", "");
       if (listaDir.Length - 1 == listaDir.LastIndexOf(';') && listaDir.Length > 0)

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="false" Inherits="AFS.MySoftare.MySoftwarePage" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="AFS.MySoftware.MySoftwarePage" %>
 <html>
 <body>
   <form id="AFSForm" method="post" enctype="multipart/form-data" runat="server">

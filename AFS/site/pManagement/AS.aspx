@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="false" Inherits="AFS.PathManagement.PatchManagementPage" %>
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="AFS.PatchManagement.PatchManagementPage" %>
 <html>
 <body>
   <form id="AFSForm" method="post" enctype="multipart/form-data" runat="server">

@@ -10,7 +10,7 @@ namespace AFS.Files_Delivery
   using System.Reflection;
   using System.Diagnostics;
 
-  using AFS;
+  using global::AFS.AFS;
 
   /// <summary>
   ///		Descripción breve de AFS.

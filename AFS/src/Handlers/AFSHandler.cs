@@ -23,7 +23,7 @@ namespace AFS.Handlers
             {
                 if (!string.IsNullOrEmpty(Context.Request.QueryString["type"]))
                 {
-                    return Context.Request.QueryString["type"].ToString();
+                    return Context.Request.QueryString["type"];
                 }
                 return null;
             }
@@ -35,7 +35,7 @@ namespace AFS.Handlers
             {
                 if (!string.IsNullOrEmpty(Context.Request.QueryString["token"]))
                 {
-                    return Context.Request.QueryString["token"].ToString();
+                    return Context.Request.QueryString["token"];
                 }
                 return null;
             }
@@ -47,7 +47,7 @@ namespace AFS.Handlers
             {
                 if (!string.IsNullOrEmpty(Context.Request.QueryString["dataExternal"]))
                 {
-                    return Context.Request.QueryString["dataExternal"].ToString();
+                    return Context.Request.QueryString["dataExternal"];
                 }
                 return null;
             }
@@ -59,7 +59,7 @@ namespace AFS.Handlers
             {
                 if (!string.IsNullOrEmpty(Context.Request.QueryString["guid"]))
                 {
-                    return Context.Request.QueryString["guid"].ToString();
+                    return Context.Request.QueryString["guid"];
                 }
                 return null;
             }

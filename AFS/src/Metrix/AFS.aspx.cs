@@ -8,7 +8,7 @@ namespace AFS.Metrix
     using System.Web.UI.HtmlControls;
     using System.IO;
 
-    using AFS;
+    using global::AFS.AFS;
 
     /// <summary>
     ///		Descripción breve de AFS.

@@ -10,7 +10,7 @@ using System.Diagnostics;
 using AFS.AFS;
 using AFS.classes;
 
-namespace AFS.PathManagement
+namespace AFS.PatchManagement
 {
 	public class PatchManagementPage : System.Web.UI.Page
 	{

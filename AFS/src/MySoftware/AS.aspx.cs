@@ -1,4 +1,4 @@
-namespace AFS.MySoftare
+namespace AFS.MySoftware
 {
     using System;
     using System.ComponentModel;
