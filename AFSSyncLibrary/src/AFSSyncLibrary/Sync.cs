@@ -74,7 +74,6 @@ namespace AFSSyncLibrary
         private string getIniPath()
         {
 
-            string windowsDir = GetWindowsPath();
             string afsPath = GetAFSPublicationPath();
             string iniPath = afsPath + @"\bin\SyncService.conf";
             return iniPath;
@@ -104,15 +103,13 @@ namespace AFSSyncLibrary
             {
                 Logger.WriteLine(System.Diagnostics.TraceLevel.Info, "Servicio configurado con alta disponibilidad");
                 Logger.WriteLine(System.Diagnostics.TraceLevel.Info, "Iniciando el modo de alta disponibilidad");
-                List<AFSHighAvailability> items = new List<AFSHighAvailability>();
-                items = getListAFS();
+                List<AFSHighAvailability> items = getListAFS();
                 HighAvailabilityAFSId = 0;
                 if (items.Count > 0)
                 {
                     if (IdAFSCurrent(items))
                     {
-                        AFSHighAvailability AFSHighAvailabilityCurrent = new AFSHighAvailability();
-                        AFSHighAvailabilityCurrent = items.Find(x => x.id == HighAvailabilityAFSId);
+                        AFSHighAvailability AFSHighAvailabilityCurrent = items.Find(x => x.id == HighAvailabilityAFSId);
 
                         communicationServer = new Server(AFSHighAvailabilityCurrent.ip, int.Parse(AFSHighAvailabilityCurrent.port));
                         communicationServer.AddCallback(keyHighAvailability, UpdateDateAFS);
@@ -158,13 +155,11 @@ namespace AFSSyncLibrary
 
         private static void ReportNewFileAFS(string parameters)
         {
-            List<AFSHighAvailability> items = new List<AFSHighAvailability>();
+            List<AFSHighAvailability> items = getListAFS();
            
-            items = getListAFS();
             string[] arParameters = parameters.Split('=');
             if (items.Count > 0)
             {
-                Client clientComponent = new Client();
                 foreach (var itemCurrent in items)
                 {
                     if (HighAvailabilityAFSId != itemCurrent.id && !string.IsNullOrEmpty(itemCurrent.ip))
@@ -214,11 +209,10 @@ namespace AFSSyncLibrary
 
                 string _protocol = serverCurrent.Substring(0, serverCurrent.IndexOf('/') + 2);
 
-                List<AFSHighAvailability> items = new List<AFSHighAvailability>();
+                List<AFSHighAvailability> items = getListAFS();
 
-                items = getListAFS();
 
-                server = _protocol + items.Find(x => x.id == int.Parse(dataParameters[3].ToString().Trim())).ip + "/afs/";
+                server = _protocol + items.Find(x => x.id == int.Parse(dataParameters[3].Trim())).ip + "/afs/";
 
 
             }
@@ -268,13 +262,11 @@ namespace AFSSyncLibrary
 
         private static void ReportNewDeleteFileAFS(string parameters)
         {
-            List<AFSHighAvailability> items = new List<AFSHighAvailability>();
+            List<AFSHighAvailability> items = getListAFS();
 
-            items = getListAFS();
             string[] arParameters = parameters.Split('=');
             if (items.Count > 0)
             {
-                Client clientComponent = new Client();
                 foreach (var itemCurrent in items)
                 {
                     if (HighAvailabilityAFSId != itemCurrent.id && !string.IsNullOrEmpty(itemCurrent.ip))
@@ -367,8 +359,7 @@ namespace AFSSyncLibrary
         private void CheckClientAFS()
         {
 
-            List<AFSHighAvailability> items = new List<AFSHighAvailability>();
-            items = getListAFS();
+            List<AFSHighAvailability> items = getListAFS();
             if (items.Count > 0)
             {
                 foreach (var item in items)
@@ -428,9 +419,8 @@ namespace AFSSyncLibrary
         }
         private void ReportDistintAFS()
         {
-            List<AFSHighAvailability> items = new List<AFSHighAvailability>();
+            List<AFSHighAvailability> items = getListAFS();
 
-            items = getListAFS();
             if (startTimer == null)
             {
                 startTimer = new Timer();
@@ -445,7 +435,6 @@ namespace AFSSyncLibrary
                     return; 
                 }
             }
-            Client clientComponent = new Client();
 
             foreach (var itemCurrent in items)
             {
@@ -515,15 +504,12 @@ namespace AFSSyncLibrary
         private void CheckAFS()
         {
 
-            bool validateAFS = true; ;
+            bool validateAFS = true;
             if (keyAFS.Count > 0)
             {
 
-                List<AFSHighAvailability> items = new List<AFSHighAvailability>();
-                AFSHighAvailability AFSHighAvailabilityCurrent = new AFSHighAvailability();
-
-                items = getListAFS();
-                AFSHighAvailabilityCurrent = items.Find(x => x.id == HighAvailabilityAFSId);
+                List<AFSHighAvailability> items = getListAFS();
+                AFSHighAvailability AFSHighAvailabilityCurrent = items.Find(x => x.id == HighAvailabilityAFSId);
 
                 if (!RemoteWebAFSResponse(items.Find(x => x.id == HighAvailabilityAFSId).url))
                 {
@@ -535,14 +521,13 @@ namespace AFSSyncLibrary
                     AFSHighAvailability itemsPrimaryAFS = new AFSHighAvailability();
                     if (AFSHighAvailabilityCurrent.priority != 1)
                     {
-                        List<AFSHighAvailability> itemsPriority = new List<AFSHighAvailability>();
-                        itemsPriority = items.FindAll(x => x.priority < AFSHighAvailabilityCurrent.priority);
+                        List<AFSHighAvailability> itemsPriority = items.FindAll(x => x.priority < AFSHighAvailabilityCurrent.priority);
                         DateTime dateCurrent = System.DateTime.Now;
                         foreach (var itemCurrent in itemsPriority)
                         {
                             itemsPrimaryAFS = itemCurrent;
                             DateTime dateAFS = keyAFS[itemCurrent.id];
-                            validateAFS = dateAFS > dateCurrent ? true : false;
+                            validateAFS = dateAFS > dateCurrent;
                             if (validateAFS)
                             {
                                 break;
@@ -704,7 +689,6 @@ namespace AFSSyncLibrary
         public bool IdAFSCurrent(List<AFSHighAvailability> items)
         {
             string hostName = System.Net.Dns.GetHostName();
-            StringBuilder strIp_Address = new StringBuilder();
             IPHostEntry hostEntry = Dns.GetHostEntry(hostName);
             bool returnValue = false;
             List<AFSHighAvailability> itemCollection = new List<AFSHighAvailability>();

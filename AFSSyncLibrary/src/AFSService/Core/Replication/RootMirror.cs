@@ -41,7 +41,7 @@ namespace AFSService.Core.Replication
         /// Constructor
         /// </summary>
         /// <param name="AFSPath">Ruta local del AFS</param>
-        /// <param name="SyncIntervalinMinutes">Intervalo de sincronización</param>
+        /// <param name="SyncIntervalInHours">Intervalo de sincronización</param>
         /// <param name="isRoot">Indica si el mirror es el mirror raiz</param>
         /// <param name="parent">Ruta del padre</param>
         /// <param name="Files">Archivos que se deben sincronizar</param>
@@ -50,7 +50,7 @@ namespace AFSService.Core.Replication
         /// <param name="outPort">Puerto de salida de las consutas</param>
         /// <param name="ParentVD">Vitual directory del padre</param>
         /// <param name="excludePaths">Paths que no se deben sincronizar, separados por ';'</param>
-        public RootMirror(string AFSPath, double SyncIntervalinMinutes, bool isRoot, string parent, string Files, int retries, string agmconFile, int outPort, string ParentVD, string excludePaths)
+        public RootMirror(string AFSPath, double SyncIntervalInHours, bool isRoot, string parent, string Files, int retries, string agmconFile, int outPort, string ParentVD, string excludePaths)
         {
             Logger.WriteLine(TraceLevel.Info, "constructor start");
             mdc = new clInetSuiteX6.clMultiDownLoaderClass();
@@ -61,7 +61,7 @@ namespace AFSService.Core.Replication
             intOutPort = outPort;
             strAFSPath = AFSPath.Trim();
             strAgmconFile = agmconFile.Trim();
-            setSyncTimer(TimeSpan.FromHours(SyncIntervalinMinutes).TotalMilliseconds);
+            setSyncTimer(TimeSpan.FromHours(SyncIntervalInHours).TotalMilliseconds);
             AFSParentVirtualDirectory = ParentVD;
             excludeDirs = excludePaths.Replace('\\', '/').ToLower().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             if (excludeDirs != null && excludeDirs.Length > 0)
@@ -208,9 +208,8 @@ namespace AFSService.Core.Replication
 
 			try
 			{
-				string strURL = strAFSParent;
-                string strParams = "LIST=" + true + "&TYPE=" + (-1);
-                string strResult = HttpPost(getAfsURL(strURL), strParams);
+                string strParams = "LIST=True&TYPE=-1";
+                string strResult = HttpPost(getAfsURL(strAFSParent), strParams);
 
                 int iSep = strResult.LastIndexOf("|");
                 if (iSep != -1)
@@ -285,7 +284,7 @@ namespace AFSService.Core.Replication
 						int n;
 						for (n = 0; n < excludeDirs.Length; n++)
 						{
-							if (((string)list[i]).ToLower().StartsWith(excludeDirs[n]))
+							if (strPath.ToLower().StartsWith(excludeDirs[n]))
 								break;
 						}
 
