@@ -18,7 +18,7 @@ namespace AFSSyncController
 		private System.Windows.Forms.Label label2;
 		private System.Windows.Forms.Button button1;
 		private System.Windows.Forms.Button button2;
-		private System.Windows.Forms.FolderBrowserDialog where;
+		private System.Windows.Forms.FolderBrowserDialog folderBrowserDialog;
 		private System.Windows.Forms.CheckBox chkRootServer;
 		private System.Windows.Forms.Label label5;
 		private System.Windows.Forms.ComboBox cmbSyncInterval;
@@ -48,8 +48,8 @@ namespace AFSSyncController
 		private Crypto.SymmProvEnum spe;
 		private System.Windows.Forms.CheckBox chkProxy;
 		private System.Windows.Forms.Label label3;
-		private System.Windows.Forms.TextBox input;
-		private System.Windows.Forms.TextBox outport;
+		private System.Windows.Forms.TextBox txtInPort;
+		private System.Windows.Forms.TextBox txtOutPort;
 		private System.Windows.Forms.Label label18;
 		private System.Windows.Forms.Label lblParentVirtualDir;
 		private System.Windows.Forms.TextBox txtAfsVirtualDir;
@@ -93,7 +93,7 @@ namespace AFSSyncController
 			this.label2 = new System.Windows.Forms.Label();
 			this.button1 = new System.Windows.Forms.Button();
 			this.button2 = new System.Windows.Forms.Button();
-			this.where = new System.Windows.Forms.FolderBrowserDialog();
+			this.folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog();
 			this.chkRootServer = new System.Windows.Forms.CheckBox();
 			this.label5 = new System.Windows.Forms.Label();
 			this.cmbSyncInterval = new System.Windows.Forms.ComboBox();
@@ -126,9 +126,9 @@ namespace AFSSyncController
 			this.label19 = new System.Windows.Forms.Label();
 			this.panel2 = new System.Windows.Forms.Panel();
 			this.label18 = new System.Windows.Forms.Label();
-			this.outport = new System.Windows.Forms.TextBox();
+			this.txtOutPort = new System.Windows.Forms.TextBox();
 			this.label3 = new System.Windows.Forms.Label();
-			this.input = new System.Windows.Forms.TextBox();
+			this.txtInPort = new System.Windows.Forms.TextBox();
 			this.label6 = new System.Windows.Forms.Label();
 			this.chkProxy = new System.Windows.Forms.CheckBox();
 			this.lblOmitFileList = new System.Windows.Forms.Label();
@@ -393,10 +393,10 @@ namespace AFSSyncController
 			this.panel1.Controls.Add(this.label19);
 			this.panel1.Controls.Add(this.panel2);
 			this.panel1.Controls.Add(this.label18);
-			this.panel1.Controls.Add(this.outport);
+			this.panel1.Controls.Add(this.txtOutPort);
 			this.panel1.Controls.Add(this.label2);
 			this.panel1.Controls.Add(this.label3);
-			this.panel1.Controls.Add(this.input);
+			this.panel1.Controls.Add(this.txtInPort);
 			this.panel1.Controls.Add(this.chkRootServer);
 			this.panel1.Controls.Add(this.chkSyncNow);
 			this.panel1.Controls.Add(this.label5);
@@ -539,13 +539,13 @@ namespace AFSSyncController
 			this.label18.TabIndex = 8;
 			this.label18.Text = "AFS Configuration";
 			// 
-			// outport
+			// txtOutPort
 			// 
-			this.outport.Location = new System.Drawing.Point(80, 32);
-			this.outport.MaxLength = 5;
-			this.outport.Name = "outport";
-			this.outport.Size = new System.Drawing.Size(40, 20);
-			this.outport.TabIndex = 3;
+			this.txtOutPort.Location = new System.Drawing.Point(80, 32);
+			this.txtOutPort.MaxLength = 5;
+			this.txtOutPort.Name = "txtOutPort";
+			this.txtOutPort.Size = new System.Drawing.Size(40, 20);
+			this.txtOutPort.TabIndex = 3;
 			// 
 			// label3
 			// 
@@ -557,14 +557,14 @@ namespace AFSSyncController
 			this.label3.TabIndex = 3;
 			this.label3.Text = "Output port:";
 			// 
-			// input
+			// txtInPort
 			// 
-			this.input.Location = new System.Drawing.Point(184, 32);
-			this.input.MaxLength = 5;
-			this.input.Name = "input";
-			this.input.Size = new System.Drawing.Size(40, 20);
-			this.input.TabIndex = 4;
-			this.input.Visible = false;
+			this.txtInPort.Location = new System.Drawing.Point(184, 32);
+			this.txtInPort.MaxLength = 5;
+			this.txtInPort.Name = "txtInPort";
+			this.txtInPort.Size = new System.Drawing.Size(40, 20);
+			this.txtInPort.TabIndex = 4;
+			this.txtInPort.Visible = false;
 			// 
 			// label6
 			// 
@@ -655,12 +655,11 @@ namespace AFSSyncController
 		{
 			string pName = Dns.GetHostName();
 			IPHostEntry hostInfo = Dns.GetHostByName(pName);
-			string windir = Environment.GetEnvironmentVariable("windir");
 			
 			string configPath = this.GetAFSPublicationPath() +  @"\bin\SyncService.conf";
 			inireader = new IniReader(configPath);
-			input.Text=inireader.ReadValue("AFSNET","inPort","").Trim();
-			outport.Text=inireader.ReadValue("AFSNET","outPort","").Trim();
+			txtInPort.Text=inireader.ReadValue("AFSNET","inPort","").Trim();
+			txtOutPort.Text=inireader.ReadValue("AFSNET","outPort","").Trim();
 
 			// Cleared first so root mode shows SSL and Proxy unchecked. In child mode readSyncFrame
 			// sets SSL from the parent URL, and Proxy is checked below when a proxy host is set.
@@ -831,7 +830,7 @@ namespace AFSSyncController
 			{
 				if(!this.chkRootServer.Checked)
 				{
-					int.Parse(this.outport.Text.Trim());
+					int.Parse(this.txtOutPort.Text.Trim());
 				}
 			}
 			catch
@@ -907,13 +906,12 @@ namespace AFSSyncController
 				times++;
 			} while(ctl.Status != ServiceControllerStatus.Stopped && times < 30);
 
-			string windir = Environment.GetEnvironmentVariable("windir");
 			string configPath = this.GetAFSPublicationPath() + @"\bin\SyncService.conf";
 			IniReader inireader = new IniReader(configPath);
-			inireader.WriteValue("AFSNET","outPort",this.outport.Text.Trim());
-			// inPort comes from the hidden input box, so the value loaded from the file is written
+			inireader.WriteValue("AFSNET","outPort",this.txtOutPort.Text.Trim());
+			// inPort comes from the hidden txtInPort box, so the value loaded from the file is written
 			// back unchanged.
-			inireader.WriteValue("AFSNET","inPort",this.input.Text.Trim());
+			inireader.WriteValue("AFSNET","inPort",this.txtInPort.Text.Trim());
 			if(!this.chkRootServer.Checked)
 			{
 				inireader.WriteValue("SYNC", "root", "false");
@@ -1043,7 +1041,7 @@ namespace AFSSyncController
 			try
 			{
 				string url = this.txtAfsParent.Text ;
-				string result = HttpPost(url + "/_AS.aspx", "");
+				HttpPost(url + "/_AS.aspx", "");
 				MessageBox.Show("Successful connection.");
 			}
 			catch(Exception exc)
@@ -1122,16 +1120,16 @@ namespace AFSSyncController
 			string afsPath = this.GetAFSPublicationPath();
 			// The dialog is a field, so the last chosen folder is kept between clicks. Only the
 			// first use starts at the publication root.
-			if (where.SelectedPath == string.Empty)
+			if (folderBrowserDialog.SelectedPath == string.Empty)
 			{
-				where.SelectedPath = afsPath;
+				folderBrowserDialog.SelectedPath = afsPath;
 			}
-			if(where.ShowDialog() == DialogResult.OK)
+			if(folderBrowserDialog.ShowDialog() == DialogResult.OK)
 			{
 				// Both sides are lowercased, so the publication root is stripped regardless of
 				// case. For example, "C:\Inetpub\wwwroot\AFS\Logs" becomes "\logs". Choosing the
 				// root itself gives "", which is skipped.
-				string selectedPath = where.SelectedPath.ToLower().Replace(afsPath.ToLower(),"");
+				string selectedPath = folderBrowserDialog.SelectedPath.ToLower().Replace(afsPath.ToLower(),"");
 				// FindStringExact matches the whole entry, ignoring case. Only an existing entry equal
 				// to the new path blocks the add.
 				if(lstIgnoreDir.FindStringExact(selectedPath) == -1 && selectedPath.Trim() != string.Empty )

@@ -17,7 +17,7 @@ namespace AFSSyncController
         /// </summary>
         private System.Timers.Timer mobTimer;
         private ServiceController mobServiceController;
-        private int aniControl;
+        private int aniIndex;
         private string[] ani = { "ani1.ico", "ani2.ico", "ani3.ico", "ani4.ico", "ani5.ico", "ani6.ico" };
 
         public modMain()
@@ -176,25 +176,25 @@ namespace AFSSyncController
         }
 
         /// <summary>
-        /// Shows frame aniControl, disposing the icon it replaces, then advances it, wrapping after
+        /// Shows frame aniIndex, disposing the icon it replaces, then advances it, wrapping after
         /// index 5: frames run 0,1,2,3,4,5,0 at one per tick, a full cycle every 3 seconds.
         /// </summary>
         private void setAnimation()
         {
             Icon previous = mobNotifyIcon.Icon;
-            mobNotifyIcon.Icon = new System.Drawing.Icon("Icos\\" + ani[aniControl]);
+            mobNotifyIcon.Icon = new System.Drawing.Icon("Icos\\" + ani[aniIndex]);
             if (previous != null)
             {
                 previous.Dispose();
             }
             // The bound 5 is the last index of ani; adding frames requires raising it.
-            if (aniControl < 5)
+            if (aniIndex < 5)
             {
-                aniControl++;
+                aniIndex++;
             }
             else
             {
-                aniControl = 0;
+                aniIndex = 0;
             }
         }
         #endregion
